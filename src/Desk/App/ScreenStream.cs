@@ -1,0 +1,13 @@
+using System.Drawing.Imaging;
+using System.Windows.Forms;
+
+namespace SymeRex;
+
+internal enum PictureQuality
+{
+    Low,
+    Medium,
+    High,
+    Ultra,
+    Auto
+}

@@ -1,0 +1,5 @@
+namespace SymeRex;
+
+internal record FileEntry(string Path, long Length, bool Directory);
+
+internal record FileManifest(FileEntry[] Entries);
