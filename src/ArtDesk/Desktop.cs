@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text;
-using System.Net.Quic;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;

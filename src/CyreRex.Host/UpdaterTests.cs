@@ -71,7 +71,7 @@ static class UpdaterTests
         await File.WriteAllBytesAsync(Path.Combine(source, "latest.json"), manifest);
         await File.WriteAllBytesAsync(Path.Combine(source, release.FileName), exe);
         var offer = await Updater.FindOffer([Path.Combine(root, "missing"), source], new(9, 0, 0), CancellationToken.None, key);
-        Require(offer?.Origin == source && offer.Value.Info == release);
+        Require(offer?.Source == source && offer.Value.Release == release);
         Require(await Updater.FindOffer([source], new(9, 1, 0), CancellationToken.None, key) == null);
         var staged = await Updater.Stage(source, cache, new(9, 0, 0), CancellationToken.None, key);
         Require(staged != null && Enumerable.SequenceEqual(File.ReadAllBytes(staged), exe));

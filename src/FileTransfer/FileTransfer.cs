@@ -62,7 +62,7 @@ internal static class FileTransfer
         foreach (string path in paths.Keys) for (int slash=path.LastIndexOf('/'); slash>=0; slash=slash==0?-1:path.LastIndexOf('/',slash-1)) if (!paths.TryGetValue(path[..slash],out bool dir) || !dir) throw new InvalidDataException("Нет родительского каталога.");
     }
 
-    internal static async Task Send(Stream stream, string[] paths, CancellationToken ct, IProgress<string> progress)
+    internal static async Task Send(Stream stream, string[] paths, CancellationToken ct, IProgress<string>? progress = null)
     {
         var bundle = await Task.Run(() => Build(paths), ct);
         await Wire.Send(stream, bundle.Manifest, ct);
@@ -71,7 +71,7 @@ internal static class FileTransfer
         long sent = 0, total = bundle.Manifest.Entries!.Sum(e => e.Length);
         foreach (FileEntry entry in bundle.Manifest.Entries!.Where(e => !e.Directory))
         {
-            await using FileStream file = new(bundle.Sources[entry.Path], FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize, true);
+            using FileStream file = new(bundle.Sources[entry.Path], FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize, true);
             if (file.Length != entry.Length) throw new IOException("Файл изменился во время подготовки: " + entry.Path);
             byte[] buffer = new byte[ChunkSize]; long remaining = entry.Length;
             while (remaining > 0)
@@ -84,14 +84,14 @@ internal static class FileTransfer
         }
     }
 
-    internal static async Task<string[]> Receive(Stream stream, string baseDirectory, CancellationToken ct, IProgress<string> progress)
+    internal static async Task<string[]> Receive(Stream stream, string baseDirectory, CancellationToken ct, IProgress<string>? progress = null)
     {
         FileManifest manifest=await Wire.Receive<FileManifest>(stream,4*1024*1024,ct); Validate(manifest); string root=Path.Combine(baseDirectory,Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root); bool complete=false;
         try
         {
             await Wire.Send(stream,new Reply(null),ct); long received=0,total=manifest.Entries!.Sum(e=>e.Length);
             foreach(FileEntry e in manifest.Entries!.OrderBy(e=>e.Path.Count(c=>c=='/'))) if(e.Directory) Directory.CreateDirectory(Path.Combine(root,e.Path.Replace('/',Path.DirectorySeparatorChar)));
-            foreach(FileEntry entry in manifest.Entries!.Where(e=>!e.Directory)){string target=Path.Combine(root,entry.Path.Replace('/',Path.DirectorySeparatorChar));await using FileStream file=new(target,FileMode.CreateNew,FileAccess.Write,FileShare.None,ChunkSize,true);long remaining=entry.Length;while(remaining>0){using CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(30));byte[] chunk=await Wire.Read(stream,ChunkSize,timeout.Token);if(chunk.Length==0||chunk.Length>remaining)throw new InvalidDataException("Некорректный блок файла.");await file.WriteAsync(chunk,timeout.Token);remaining-=chunk.Length;received+=chunk.Length;progress?.Report($"Получено {received/1_048_576.0:F1} / {total/1_048_576.0:F1} МБ");}}
+            foreach(FileEntry entry in manifest.Entries!.Where(e=>!e.Directory)){string target=Path.Combine(root,entry.Path.Replace('/',Path.DirectorySeparatorChar));using FileStream file=new(target,FileMode.CreateNew,FileAccess.Write,FileShare.None,ChunkSize,true);long remaining=entry.Length;while(remaining>0){using CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(30));byte[] chunk=await Wire.Read(stream,ChunkSize,timeout.Token);if(chunk.Length==0||chunk.Length>remaining)throw new InvalidDataException("Некорректный блок файла.");await file.WriteAsync(chunk,timeout.Token);remaining-=chunk.Length;received+=chunk.Length;progress?.Report($"Получено {received/1_048_576.0:F1} / {total/1_048_576.0:F1} МБ");}}
             complete=true;return manifest.Entries!.Where(e=>!e.Path.Contains('/')).Select(e=>Path.Combine(root,e.Path)).ToArray();
         }
         finally { if(!complete)try{Directory.Delete(root,true);}catch(IOException){} }

@@ -11,7 +11,7 @@ namespace SymeRex;
 
 static class RelayTests
 {
-    internal static int Run(bool updates, bool benchmark = false)
+    internal static int Run(bool updates = false, bool benchmark = false)
     {
         var lines = new List<string>();
 

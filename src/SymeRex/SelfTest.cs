@@ -39,17 +39,17 @@ internal static class SelfTest
 
     private static async Task Tests()
     {
-        foreach (var host in new[]
+        foreach (var name in new[]
         {
             "OFFICE-PC", "server.office.local", "my-pc.tail123.ts.net", "PC_01", "192.168.3.70"
         })
-            Check(Network.ValidHost(host), "Valid network host: " + host);
+            Check(Network.ValidHost(name), "Valid network host: " + name);
 
-        foreach (var host in new[]
+        foreach (var name in new[]
         {
             "https://pc", @"\\pc\share", "pc:45831", "pc..local", "-pc", "8.8.8.8", "", "pc name"
         })
-            Check(!Network.ValidHost(host), "Invalid or public host rejected: " + host);
+            Check(!Network.ValidHost(name), "Invalid or public host rejected: " + name);
         Check(Network.ConnectableAddresses(new[]
         {
             IPAddress.Parse("8.8.8.8"), IPAddress.Parse("192.168.3.70"), IPAddress.IPv6Loopback
@@ -301,7 +301,7 @@ internal static class SelfTest
         var oversize = false;
         try
         {
-            FileTransfer.Validate(new FileManifest([new FileEntry("large", Wire.MaxTransferBytes + 1, false)]));
+            FileTransfer.Validate(new FileManifest([new FileEntry("large", FileTransfer.MaxBytes + 1, false)]));
         }
         catch (InvalidDataException) { oversize = true; }
         Check(oversize, "Transfer quota enforced before receiving bytes");

@@ -91,7 +91,7 @@ static class Updater
             return await File.ReadAllBytesAsync(file, ct);
         }
         using var http = CreateHttpClient(source: source);
-        await using var stream = await http.GetStreamAsync(
+        using var stream = await http.GetStreamAsync(
             SourceUri(source, "latest.json"), ct);
         using var result = new MemoryStream();
         var buffer = new byte[4096];
@@ -225,7 +225,7 @@ static class Updater
     internal static async Task VerifyFile(string path, ReleaseInfo release,
         CancellationToken ct)
     {
-        await using var file = new FileStream(path, FileMode.Open,
+        using var file = new FileStream(path, FileMode.Open,
             FileAccess.Read, FileShare.Read, 128 * 1024, useAsync: true);
         if (file.Length != release.Size)
             throw new InvalidDataException("Размер обновления не совпадает.");
@@ -253,12 +253,12 @@ static class Updater
         {
             var path = Path.Combine(directory, "CyreRex.exe");
             using var http = IsRemote(source) ? CreateHttpClient(source: source) : null;
-            await using var input = http is not null
+            using var input = http is not null
                 ? await http.GetStreamAsync(SourceUri(source, release.FileName), ct)
                 : new FileStream(Path.Combine(source, release.FileName),
                     FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024,
                     useAsync: true);
-            await using var output = new FileStream(path, FileMode.CreateNew,
+            using var output = new FileStream(path, FileMode.CreateNew,
                 FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true);
             // A truncated share file must fail before its SHA-256 is considered,
             // instead of merely truncating the temporary staging file.

@@ -80,7 +80,7 @@ internal static class ElevatedStartup
             folder = service.GetFolder("\\");
             step = "поиск существующей задачи";
             string? previous = ReadTask(folder, taskName);
-            Storage.Settings before = Storage.Load();
+            Settings before = Storage.Load();
             bool changed = false;
             try
             {

@@ -18,7 +18,7 @@ static class ClipboardBridge
     const int TextLimit = 1024 * 1024;
     [DllImport("user32.dll")] internal static extern uint GetClipboardSequenceNumber();
     [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
-    static Task<ClipData> Read() => FileTransfer.ClipboardCall(() =>
+    static Task<ClipData> Read() => FileTransfer.ClipboardCall<ClipData>(() =>
     {
         if (Clipboard.ContainsFileDropList()) return new("files", "", Clipboard.GetFileDropList().Cast<string>().ToArray());
         if (Clipboard.ContainsText()) return new("text", Clipboard.GetText(), null);

@@ -7,11 +7,11 @@ namespace SymeRex;
 
 internal static class Wire
 {
-    public const int MaxFrame = 16 * 1024 * 1024;
+    public const int MaxFrameBytes = 16 * 1024 * 1024;
 
     public static async Task Write(Stream stream, byte[] data, CancellationToken ct)
     {
-        if (data.Length > MaxFrame) throw new InvalidDataException("Слишком большой пакет.");
+        if (data.Length > MaxFrameBytes) throw new InvalidDataException("Слишком большой пакет.");
         if (data.Length <= 16380)
         {
             // 4-байтный префикс + полезная нагрузка в арендованный буфер -> один write вместо двух.

@@ -7,7 +7,7 @@ internal static class ConnectionArchiveTests
     {
         var peer = new Invite("Сервер офиса", "OFFICE-PC", 45831, new string('A', 64), new string('B', 64));
         var encrypted = ConnectionArchive.Encrypt([peer], "Пароль переноса 123");
-        if (!ConnectionArchive.Decrypt(encrypted, "").SequenceEqual([peer]))
+        if (!ConnectionArchive.Decrypt(encrypted, "Пароль переноса 123").SequenceEqual([peer]))
             throw new Exception("Archive credentials round trip");
         if (ConnectionArchive.Encrypt([peer], "Пароль переноса 123").SequenceEqual(encrypted))
             throw new Exception("Archive needs unique salt and nonce");

@@ -1,0 +1,64 @@
+// Stand-in: the .NET 5–10 TLS options API over net48's SslStream and HttpClientHandler.
+// net48 cannot take a chain policy; the pinned validation callback decides alone.
+// Mono's TLS stops at 1.2, so a request for TLS 1.3 falls back to 1.2.
+using System.Net.Http;
+using System.Net.Security;
+using System.Runtime.CompilerServices;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+
+namespace SymeRex;
+
+internal sealed class SslClientAuthenticationOptions
+{
+    public string? TargetHost { get; set; }
+    public X509ChainPolicy? CertificateChainPolicy { get; set; }
+    public SslProtocols EnabledSslProtocols { get; set; }
+    public RemoteCertificateValidationCallback? RemoteCertificateValidationCallback { get; set; }
+}
+
+internal sealed class SocketsHttpHandler : HttpClientHandler
+{
+    public TimeSpan ConnectTimeout { get; set; } = Timeout.InfiniteTimeSpan;
+
+    public SslClientAuthenticationOptions? SslOptions
+    {
+        get; set
+        {
+            field = value;
+            if (value?.RemoteCertificateValidationCallback is { } check)
+                ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) =>
+                    check(request, certificate, chain, errors);
+        }
+    }
+}
+
+internal static class X509CertificateLoader
+{
+    public static X509Certificate2 LoadPkcs12(byte[] data, string? password, X509KeyStorageFlags flags) =>
+        new(data, password, flags);
+}
+
+internal static class TlsStubs
+{
+    static readonly ConditionalWeakTable<X509ChainPolicy, object> noDownloads = new();
+
+    extension(SslStream ssl)
+    {
+        public Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, CancellationToken ct)
+        {
+            var protocols = options.EnabledSslProtocols & ~SslProtocols.Tls13;
+            return ssl.AuthenticateAsClientAsync(options.TargetHost ?? "", null,
+                protocols == SslProtocols.None ? SslProtocols.Tls12 : protocols, false).WaitAsync(ct);
+        }
+    }
+
+    extension(X509ChainPolicy policy)
+    {
+        public bool DisableCertificateDownloads
+        {
+            get => noDownloads.TryGetValue(policy, out _);
+            set { noDownloads.Remove(policy); if (value) noDownloads.Add(policy, true); }
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System.Text.Json;
+
+namespace SymeRex;
+
+/// <summary>Short tests for the jobs that no suite of the program covers.</summary>
+internal static class JobTests
+{
+    static void Check(bool ok, string what) { if (!ok) throw new Exception(what); }
+
+    static void Throws<T>(Action action, string what) where T : Exception
+    {
+        try { action(); }
+        catch (T) { return; }
+        throw new Exception(what);
+    }
+
+    /// <summary>"+" → paste a code: the code of another PC becomes a peer; a public address is refused.</summary>
+    internal static void PairingCode()
+    {
+        var invite = new Invite("Бухгалтерия", "192.168.3.70", 45831, new string('A', 64), new string('B', 64));
+        var code = Storage.Encode(invite);
+        Check(Storage.Decode("  " + code + "\r\n") == invite, "A copied code must decode to the same peer");
+        Throws<FormatException>(() => Storage.Decode(Storage.Encode(invite with { Host = "8.8.8.8" })), "Public address accepted");
+        Throws<FormatException>(() => Storage.Decode(code[..^8]), "Cut code accepted");
+        Throws<FormatException>(() => Storage.Decode(Storage.Encode(invite with { Secret = "" })), "Code without access token accepted");
+
+        var settings = Storage.Load();
+        settings.Peers.Add(Storage.Decode(code));
+        Storage.Save(settings);
+        var saved = Storage.Load();
+        Check(saved.Peers.SequenceEqual([invite]) && saved.Secret == settings.Secret, "Saved peers and secret must survive a restart");
+        Check(!File.ReadAllText(Path.Combine(Storage.Root, "settings.dat")).Contains(invite.Secret), "Settings must be protected on disk");
+        Throws<ArgumentException>(() => invite.Edit(" "), "Empty name accepted");
+        Throws<ArgumentException>(() => invite.Edit("Офис", "https://pc"), "Invalid address accepted");
+        Check(invite.Edit(" Офис ", "OFFICE-PC") == invite with { Name = "Офис", Host = "OFFICE-PC" }, "Rename and readdress");
+    }
+
+    /// <summary>"Серверы и источники обновлений": saved values come back; invalid ones are refused.</summary>
+    internal static void ServerSettingsRules()
+    {
+        var options = new ServerOptions { RelayHost = "127.0.0.1", RelayPort = 45900, RelayEnabled = false, LocalUpdates = "/srv/updates", RemoteUpdates = "" };
+        ServerSettings.Save(options);
+        Check(ServerSettings.Load() == options, "Server settings round trip");
+        Throws<ArgumentException>(() => ServerSettings.Save(options with { CertificatePin = "abc" }), "Short pin accepted");
+        Throws<ArgumentException>(() => ServerSettings.Save(options with { RelayHost = "relay example" }), "Invalid relay host accepted");
+        Throws<ArgumentException>(() => ServerSettings.Save(options with { LocalUpdates = "updates" }), "Relative update folder accepted");
+        Check(ServerSettings.Load() == options, "A refused save must keep the previous settings");
+        File.WriteAllText(Path.Combine(Storage.Root, "servers.json"),
+            JsonSerializer.Serialize(options with { RelayHost = "203.0.113.10", RemoteUpdates = "https://203.0.113.10:45833/" }));
+        Check(ServerSettings.Load() is { RelayHost: "relay.example", RemoteUpdates: "https://updates.example/" }, "Old IP-based settings are upgraded");
+    }
+}

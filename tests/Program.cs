@@ -1,0 +1,30 @@
+using SymeRex;
+
+// Runs each test suite that works under Mono and prints PASS/FAIL per suite.
+// The program's data folder points at a fresh temporary profile first.
+var profile = Path.Combine(Path.GetTempPath(), "symerex-tests-" + Guid.NewGuid().ToString("N"));
+Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile);
+Environment.SetEnvironmentVariable("LOCALAPPDATA", profile);
+
+var suites = new (string Name, Func<Task> Run)[]
+{
+    ("ConnectionArchiveTests", () => Sync(ConnectionArchiveTests.Run)),
+    ("ConnectionRaceTests", ConnectionRaceTests.Run),
+    ("ClipboardTests", ClipboardTests.Run),
+    ("UpdaterTests", UpdaterTests.Run),
+    ("DnsRetryTests", DnsRetryTests.Run),
+    ("PairingCodeTests", () => Sync(JobTests.PairingCode)),
+    ("ServerSettingsTests", () => Sync(JobTests.ServerSettingsRules)),
+};
+
+int passed = 0, failed = 0;
+foreach (var (name, run) in args.Length == 0 ? suites : suites.Where(s => args.Contains(s.Name)))
+{
+    try { await run(); Console.WriteLine("PASS " + name); passed++; }
+    catch (Exception error) { Console.WriteLine($"FAIL {name}: {error}"); failed++; }
+}
+try { Directory.Delete(profile, true); } catch (IOException) { }
+Console.WriteLine($"{passed} passed, {failed} failed");
+return failed == 0 ? 0 : 1;
+
+static Task Sync(Action test) { test(); return Task.CompletedTask; }
