@@ -97,9 +97,15 @@ internal sealed class CertificateRequest(string subjectName, RSA key, HashAlgori
         var certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
         var store = new Pkcs12StoreBuilder().Build();
         store.SetKeyEntry("key", new AsymmetricKeyEntry(pair.Private), [new X509CertificateEntry(certificate)]);
+        return Load(store, X509KeyStorageFlags.Exportable);
+    }
+
+    /// <summary>Mono's TLS (btls) reads only password-protected PKCS#12: save the store with a random one.</summary>
+    internal static X509Certificate2 Load(Pkcs12Store store, X509KeyStorageFlags flags)
+    {
         using var pfx = new MemoryStream();
         var password = Convert.ToBase64String(RandomNumberGenerator.GetBytes(18));
         store.Save(pfx, password.ToCharArray(), new SecureRandom());
-        return new X509Certificate2(pfx.ToArray(), password, X509KeyStorageFlags.Exportable);
+        return new X509Certificate2(pfx.ToArray(), password, flags);
     }
 }

@@ -35,8 +35,13 @@ internal sealed class SocketsHttpHandler : HttpClientHandler
 
 internal static class X509CertificateLoader
 {
-    public static X509Certificate2 LoadPkcs12(byte[] data, string? password, X509KeyStorageFlags flags) =>
-        new(data, password, flags);
+    // Mono exports PKCS#12 without a password that its own btls cannot import: BouncyCastle reads it.
+    public static X509Certificate2 LoadPkcs12(byte[] data, string? password, X509KeyStorageFlags flags)
+    {
+        var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+        store.Load(new MemoryStream(data), (password ?? "").ToCharArray());
+        return CertificateRequest.Load(store, flags);
+    }
 }
 
 internal static class TlsStubs

@@ -13,6 +13,11 @@ var suites = new (string Name, Func<Task> Run)[]
     ("ClipboardTests", ClipboardTests.Run),
     ("UpdaterTests", UpdaterTests.Run),
     ("DnsRetryTests", DnsRetryTests.Run),
+    ("HostTests", HostTests.Run),
+    ("QualityTests", () => Sync(QualityTests.Run)),
+    ("FrameDeltaTests", () => Sync(FrameDeltaTests.Run)),
+    ("DesktopPauseTests", DesktopPauseTests.Run),
+    ("ViewerRecoveryTests", ViewerRecoveryTests.Run),
     ("PairingCodeTests", () => Sync(JobTests.PairingCode)),
     ("ServerSettingsTests", () => Sync(JobTests.ServerSettingsRules)),
 };
