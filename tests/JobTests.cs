@@ -5,6 +5,8 @@ namespace SymeRex;
 /// <summary>Short tests for the jobs that no suite of the program covers.</summary>
 internal static class JobTests
 {
+    internal static readonly ServerOptions OnThisMachine = new() { RelayHost = "127.0.0.1", RelayEnabled = false, LocalUpdates = "", RemoteUpdates = "" };
+
     static void Check(bool ok, string what) { if (!ok) throw new Exception(what); }
 
     static void Throws<T>(Action action, string what) where T : Exception
@@ -48,5 +50,6 @@ internal static class JobTests
         File.WriteAllText(Path.Combine(Storage.Root, "servers.json"),
             JsonSerializer.Serialize(options with { RelayHost = "203.0.113.10", RemoteUpdates = "https://203.0.113.10:45833/" }));
         Check(ServerSettings.Load() is { RelayHost: "relay.example", RemoteUpdates: "https://updates.example/" }, "Old IP-based settings are upgraded");
+        ServerSettings.Save(OnThisMachine);
     }
 }

@@ -1,10 +1,12 @@
 using SymeRex;
 
 // Runs each test suite that works under Mono and prints PASS/FAIL per suite.
-// The program's data folder points at a fresh temporary profile first.
+// The program's data folder points at a fresh temporary profile first, whose server
+// settings keep every run on this machine (no relay unless a test passes its own).
 var profile = Path.Combine(Path.GetTempPath(), "symerex-tests-" + Guid.NewGuid().ToString("N"));
 Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile);
 Environment.SetEnvironmentVariable("LOCALAPPDATA", profile);
+ServerSettings.Save(JobTests.OnThisMachine);
 
 var suites = new (string Name, Func<Task> Run)[]
 {
@@ -14,6 +16,7 @@ var suites = new (string Name, Func<Task> Run)[]
     ("UpdaterTests", UpdaterTests.Run),
     ("DnsRetryTests", DnsRetryTests.Run),
     ("HostTests", HostTests.Run),
+    ("RelayRouteTests", RelayRouteTests.Run),
     ("QualityTests", () => Sync(QualityTests.Run)),
     ("FrameDeltaTests", () => Sync(FrameDeltaTests.Run)),
     ("DesktopPauseTests", DesktopPauseTests.Run),

@@ -49,6 +49,7 @@ internal sealed class Host : IDisposable
             BoundPort = ((IPEndPoint)server.LocalEndpoint).Port;
         }
         _ = Accept(server, lifetime.Token);
+        if ((RelayOptions ?? ServerSettings.Load()) is { RelayEnabled: true } relay) _ = Register(relay, lifetime.Token);
         AppLog.Write("host.start", $"port={BoundPort}");
         status($"Входящий доступ включён · порт {BoundPort}");
     }
@@ -80,6 +81,29 @@ internal sealed class Host : IDisposable
             catch (SocketException ex) { AppLog.Error("host.accept.failed", ex); continue; }
             client.NoDelay = true;
             _ = Serve(client, client.GetStream(), ct);
+        }
+    }
+
+    /// <summary>Регистрация на сервере-посреднике: каждого пришедшего через него обслуживает Serve, затем ждём следующего.</summary>
+    private async Task Register(ServerOptions relay, CancellationToken ct)
+    {
+        var device = Storage.Fingerprint(certificate);
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                var tunnel = await Relay.Open(relay, device, certificate, ct);
+                AppLog.Write("host.relay.viewer", "");
+                _ = Serve(tunnel, tunnel, ct);
+            }
+            catch (Exception) when (ct.IsCancellationRequested) { return; }
+            catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                AppLog.Error("host.relay.failed", ex);
+                try { await Task.Delay(TimeSpan.FromSeconds(5), ct); }
+                catch (OperationCanceledException) { return; }
+            }
         }
     }
 
@@ -141,11 +165,11 @@ internal sealed class Host : IDisposable
         {
             var screens = System.Windows.Forms.Screen.AllScreens
                 .Select(s => new DisplayInfo(s.Bounds.X, s.Bounds.Y, s.Bounds.Width, s.Bounds.Height)).ToArray();
-            await Wire.Send(ssl, new Hello(null!, Environment.MachineName, screens, Protocol.Version, id, ownsEngine,
-                QualityControl: true, DesktopPause: true, FrameScaling: true, UnchangedFrames: true, DeltaFrames: true), ct);
             AppLog.Write("host.session.accepted", "");
             status("Подключён удалённый специалист.");
             SessionAccepted?.Invoke();
+            await Wire.Send(ssl, new Hello(null!, Environment.MachineName, screens, Protocol.Version, id, ownsEngine,
+                QualityControl: true, DesktopPause: true, FrameScaling: true, UnchangedFrames: true, DeltaFrames: true), ct);
             var reuse = new FrameReuse();
             var delta = new FrameDelta();
             var paused = false;

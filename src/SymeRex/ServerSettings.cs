@@ -7,7 +7,8 @@ internal sealed record ServerOptions
 {
     public string RelayHost { get; init; } = "relay.example";
     public int RelayPort { get; init; } = 45832;
-    public string CertificatePin { get; init; } = "0000000000000000000000000000000000000000000000000000000000000000";
+    // Отпечаток сертификата сервера-посредника: здесь — заглушка stubs/relay; отпечаток настоящего сервера задаётся в настройках.
+    public string CertificatePin { get; init; } = "048DABCD93EF5CFA0950481604DFB5907E42FCD30BF0F203090AF463E007771E";
     public bool RelayEnabled { get; init; } = true;
     public string LocalUpdates { get; init; } = Updater.Source;
     public string RemoteUpdates { get; init; } = "https://updates.example/";

@@ -8,6 +8,7 @@ internal static class ViewerRecoveryTests
     internal static Task Run()
     {
         var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var certificate = DesktopPauseTests.Certificate();
         var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         using var screenshot = new Bitmap(640, 360);
