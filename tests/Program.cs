@@ -15,6 +15,7 @@ var suites = new (string Name, Func<Task> Run)[]
     ("DnsRetryTests", DnsRetryTests.Run),
     ("PairingCodeTests", () => Sync(JobTests.PairingCode)),
     ("ServerSettingsTests", () => Sync(JobTests.ServerSettingsRules)),
+    ("InputTests", () => Sync(InputTests.Run)),
 };
 
 int passed = 0, failed = 0;

@@ -1,0 +1,129 @@
+/* Stands in for the Windows DLLs (user32, gdi32, …) that SymeRex calls through DllImport.
+   Built by SymeRex.csproj into libwin32.so; App.config maps each DLL to it with <dllmap>.
+   SendInput injects through XTest, GetForegroundWindow answers the X input focus,
+   GetClipboardSequenceNumber counts CLIPBOARD owner changes (XFixes). Everything else answers
+   as Windows does when there is nothing to report: one NOTHING(name) line per entry point. */
+#include <X11/Xlib.h>
+#include <X11/keysym.h>
+#include <X11/extensions/XTest.h>
+#include <X11/extensions/Xfixes.h>
+#include <pthread.h>
+#include <stdint.h>
+#include <stdlib.h>
+
+/* Answers 0 (FALSE, NULL) whatever the arguments; the caller's arguments are ignored. */
+#define NOTHING(name) intptr_t name() { return 0; }
+NOTHING(GetCursorInfo)   /* FALSE: no cursor to composite */
+NOTHING(GetIconInfo)
+NOTHING(DrawIconEx)
+NOTHING(DeleteObject)    /* gdi32 */
+NOTHING(SendMessageW)    /* also SendMessage with CharSet.Unicode: Mono tries the W name */
+NOTHING(WindowFromPoint)
+NOTHING(GetAncestor)
+
+typedef struct
+{
+    uint32_t type;
+    union
+    {
+        struct { int32_t dx, dy, data; uint32_t flags, time; uintptr_t extra; } mi;
+        struct { uint16_t vk, scan; uint32_t flags, time; uintptr_t extra; } ki;
+    };
+} INPUT;
+
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static Display *dpy;
+static int fixes = -1;
+static uint32_t changes = 1;
+
+static Display *display(void)
+{
+    if (!dpy) dpy = XOpenDisplay(NULL);
+    return dpy;
+}
+
+static KeySym keysym(int vk)
+{
+    static const struct { uint8_t vk; KeySym sym; } map[] = {
+        {0x08, XK_BackSpace}, {0x09, XK_Tab}, {0x0C, XK_Clear}, {0x0D, XK_Return}, {0x10, XK_Shift_L},
+        {0x11, XK_Control_L}, {0x12, XK_Alt_L}, {0x13, XK_Pause}, {0x14, XK_Caps_Lock}, {0x1B, XK_Escape},
+        {0x20, XK_space}, {0x21, XK_Prior}, {0x22, XK_Next}, {0x23, XK_End}, {0x24, XK_Home},
+        {0x25, XK_Left}, {0x26, XK_Up}, {0x27, XK_Right}, {0x28, XK_Down}, {0x2C, XK_Print},
+        {0x2D, XK_Insert}, {0x2E, XK_Delete}, {0x5B, XK_Super_L}, {0x5C, XK_Super_R}, {0x5D, XK_Menu},
+        {0x6A, XK_KP_Multiply}, {0x6B, XK_KP_Add}, {0x6D, XK_KP_Subtract}, {0x6E, XK_KP_Decimal},
+        {0x6F, XK_KP_Divide}, {0x90, XK_Num_Lock}, {0x91, XK_Scroll_Lock}, {0xA0, XK_Shift_L},
+        {0xA1, XK_Shift_R}, {0xA2, XK_Control_L}, {0xA3, XK_Control_R}, {0xA4, XK_Alt_L}, {0xA5, XK_Alt_R},
+        {0xBA, XK_semicolon}, {0xBB, XK_equal}, {0xBC, XK_comma}, {0xBD, XK_minus}, {0xBE, XK_period},
+        {0xBF, XK_slash}, {0xC0, XK_grave}, {0xDB, XK_bracketleft}, {0xDC, XK_backslash},
+        {0xDD, XK_bracketright}, {0xDE, XK_apostrophe}};
+    if (vk >= 'A' && vk <= 'Z') return XK_a + vk - 'A';
+    if (vk >= '0' && vk <= '9') return XK_0 + vk - '0';
+    if (vk >= 0x60 && vk <= 0x69) return XK_KP_0 + vk - 0x60;
+    if (vk >= 0x70 && vk <= 0x87) return XK_F1 + vk - 0x70;
+    for (size_t i = 0; i < sizeof map / sizeof *map; i++)
+        if (map[i].vk == vk) return map[i].sym;
+    return NoSymbol;
+}
+
+static void mouse(Display *d, int32_t dx, int32_t dy, int32_t data, uint32_t flags)
+{
+    static const uint32_t bits[] = {2, 4, 8, 0x10, 0x20, 0x40};
+    if ((flags & 0x8001) == 0x8001)
+        XTestFakeMotionEvent(d, -1, (int)((int64_t)dx * DisplayWidth(d, DefaultScreen(d)) / 65536),
+            (int)((int64_t)dy * DisplayHeight(d, DefaultScreen(d)) / 65536), CurrentTime);
+    else if (flags & 1) XTestFakeRelativeMotionEvent(d, dx, dy, CurrentTime);
+    for (int i = 0; i < 6; i++)
+        if (flags & bits[i]) XTestFakeButtonEvent(d, (unsigned)"\1\1\3\3\2\2"[i], i % 2 == 0, CurrentTime);
+    for (int n = (abs(data) + 119) / 120; (flags & 0x800) && n > 0; n--)
+    {
+        XTestFakeButtonEvent(d, data > 0 ? 4 : 5, True, CurrentTime);
+        XTestFakeButtonEvent(d, data > 0 ? 4 : 5, False, CurrentTime);
+    }
+}
+
+uint32_t SendInput(uint32_t count, INPUT *inputs, int size)
+{
+    uint32_t done = 0;
+    if (size != sizeof(INPUT)) return 0;
+    pthread_mutex_lock(&lock);
+    Display *d = display();
+    for (; d && done < count; done++)
+    {
+        INPUT *in = &inputs[done];
+        KeyCode code = in->type == 1 ? XKeysymToKeycode(d, keysym(in->ki.vk)) : 0;
+        if (in->type == 0) mouse(d, in->mi.dx, in->mi.dy, in->mi.data, in->mi.flags);
+        else if (code) XTestFakeKeyEvent(d, code, !(in->ki.flags & 2), CurrentTime);
+    }
+    if (d) XSync(d, False);
+    pthread_mutex_unlock(&lock);
+    return done;
+}
+
+void *GetForegroundWindow(void)
+{
+    Window focus = None, root;
+    int revert, i;
+    unsigned u;
+    pthread_mutex_lock(&lock);
+    Display *d = display();
+    if (d) XGetInputFocus(d, &focus, &revert);
+    if (d && focus == PointerRoot) XQueryPointer(d, DefaultRootWindow(d), &root, &focus, &i, &i, &i, &i, &u);
+    pthread_mutex_unlock(&lock);
+    return (void *)focus;
+}
+
+uint32_t GetClipboardSequenceNumber(void)
+{
+    int error;
+    XEvent event;
+    pthread_mutex_lock(&lock);
+    Display *d = display();
+    if (d && fixes < 0 && XFixesQueryExtension(d, &fixes, &error))
+        XFixesSelectSelectionInput(d, DefaultRootWindow(d), XInternAtom(d, "CLIPBOARD", False),
+            XFixesSetSelectionOwnerNotifyMask | XFixesSelectionWindowDestroyNotifyMask | XFixesSelectionClientCloseNotifyMask);
+    if (d && fixes >= 0) XSync(d, False);
+    while (d && fixes >= 0 && XPending(d))
+        if (XNextEvent(d, &event), event.type == fixes + XFixesSelectionNotify) changes++;
+    pthread_mutex_unlock(&lock);
+    return changes;
+}
