@@ -23,6 +23,7 @@ var suites = new (string Name, Func<Task> Run)[]
     ("ViewerRecoveryTests", ViewerRecoveryTests.Run),
     ("PairingCodeTests", () => Sync(JobTests.PairingCode)),
     ("ServerSettingsTests", () => Sync(JobTests.ServerSettingsRules)),
+    ("InputTests", () => Sync(InputTests.Run)),
 };
 
 int passed = 0, failed = 0;
