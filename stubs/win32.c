@@ -127,3 +127,14 @@ uint32_t GetClipboardSequenceNumber(void)
     pthread_mutex_unlock(&lock);
     return changes;
 }
+
+/* The X display is the one input desktop: open while the display can be reached. */
+intptr_t OpenInputDesktop(void)
+{
+    pthread_mutex_lock(&lock);
+    intptr_t desktop = display() != NULL;
+    pthread_mutex_unlock(&lock);
+    return desktop;
+}
+
+int CloseDesktop(void) { return 1; }

@@ -18,7 +18,7 @@ internal static class BootService
 
 internal static class BootNative
 {
-    internal static void RequireLoginDesktop() => throw new NotImplementedException();
+    internal static void RequireLoginDesktop() { }
 }
 
 internal static class BootTests
