@@ -17,6 +17,7 @@ var suites = new (string Name, Func<Task> Run)[]
     ("QualityTests", () => Sync(QualityTests.Run)),
     ("FrameDeltaTests", () => Sync(FrameDeltaTests.Run)),
     ("DesktopPauseTests", DesktopPauseTests.Run),
+    ("BootTests", BootTests.Run),
     ("ViewerRecoveryTests", ViewerRecoveryTests.Run),
     ("PairingCodeTests", () => Sync(JobTests.PairingCode)),
     ("ServerSettingsTests", () => Sync(JobTests.ServerSettingsRules)),
