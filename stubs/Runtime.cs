@@ -44,5 +44,5 @@ internal static class RuntimeStubs
 internal sealed class WindowsIdentity(IntPtr token) : System.Security.Principal.WindowsIdentity(token)
 {
     public new static WindowsIdentity GetCurrent() => new(System.Security.Principal.WindowsIdentity.GetCurrent().Token);
-    public new SecurityIdentifier User => new("S-1-22-1-" + Token.ToInt64());
+    public new SecurityIdentifier? User => Type.GetType("Mono.Runtime") is null ? base.User : new("S-1-22-1-" + Token.ToInt64());
 }

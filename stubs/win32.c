@@ -20,6 +20,13 @@ NOTHING(DeleteObject)    /* gdi32 */
 NOTHING(SendMessageW)    /* also SendMessage with CharSet.Unicode: Mono tries the W name */
 NOTHING(WindowFromPoint)
 NOTHING(GetAncestor)
+NOTHING(GetUserObjectInformationW)
+NOTHING(WTSGetActiveConsoleSessionId) /* kernel32: 0, the services session, which the service never uses */
+NOTHING(CloseHandle)
+NOTHING(OpenProcessToken)     /* advapi32 */
+NOTHING(DuplicateTokenEx)
+NOTHING(SetTokenInformation)
+NOTHING(CreateProcessAsUserW)
 
 typedef struct
 {

@@ -30,7 +30,8 @@ var suites = new (string Name, Func<Task> Run)[]
 int passed = 0, failed = 0;
 foreach (var (name, run) in args.Length == 0 ? suites : suites.Where(s => args.Contains(s.Name)))
 {
-    try { await run(); Console.WriteLine("PASS " + name); passed++; }
+    // Each suite starts on the main thread, as the program's own self-test does.
+    try { run().GetAwaiter().GetResult(); Console.WriteLine("PASS " + name); passed++; }
     catch (Exception error) { Console.WriteLine($"FAIL {name}: {error}"); failed++; }
 }
 try { Directory.Delete(profile, true); } catch (IOException) { }
