@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using SymeRex;
 
 // Runs each test suite that works under Mono and prints PASS/FAIL per suite.
@@ -20,6 +21,9 @@ var suites = new (string Name, Func<Task> Run)[]
     ("ViewerRecoveryTests", ViewerRecoveryTests.Run),
     ("PairingCodeTests", () => Sync(JobTests.PairingCode)),
     ("ServerSettingsTests", () => Sync(JobTests.ServerSettingsRules)),
+    ("TrayTests", () => Sync(TrayTests.Run)),
+    ("StartupTests", () => Sync(StartupTests.Run)),
+    ("ActivationTests", () => Sync(Activation)),
 };
 
 int passed = 0, failed = 0;
@@ -33,3 +37,23 @@ Console.WriteLine($"{passed} passed, {failed} failed");
 return failed == 0 ? 0 : 1;
 
 static Task Sync(Action test) { test(); return Task.CompletedTask; }
+
+// A second start reaches the first instance (a request before its window is ready waits), and only while it listens.
+static void Activation()
+{
+    var name = "CyreRex.Activation.Test." + Guid.NewGuid().ToString("N");
+    int Send()
+    {
+        using var child = Process.Start(new ProcessStartInfo(typeof(InstanceActivation).Assembly.Location, "--activation-test-send " + name) { UseShellExecute = false })!;
+        child.WaitForExit();
+        return child.ExitCode;
+    }
+    var restored = 0;
+    using (var first = new InstanceActivation(name))
+    {
+        if (Send() != 0) throw new Exception("The listening instance did not answer");
+        first.Attach(() => restored++);
+        if (Send() != 0 || restored != 2) throw new Exception($"Restore ran {restored} times, expected 2");
+    }
+    if (Send() != 1) throw new Exception("Answered with no instance listening");
+}

@@ -1,21 +1,130 @@
+using System.Reflection;
+
 namespace SymeRex;
 
+/// <summary>Окно, которое сворачивается в трей: кнопка «Свернуть» скрывает его, не пересоздавая HWND.</summary>
 internal class TrayForm : Form
 {
+    internal TrayController? Tray { get; set; }
+
+    protected override void WndProc(ref Message m)
+    {
+        // WM_SYSCOMMAND / SC_MINIMIZE: вместо сворачивания в панель задач — скрыть в трей.
+        if (m.Msg == 0x0112 && ((int)m.WParam & 0xFFF0) == 0xF020 && Tray is not null) { Tray.Hide(this); return; }
+        base.WndProc(ref m);
+    }
 }
 
+/// <summary>Значок в области уведомлений: открыть, перезапустить с обновлением, выход.</summary>
 internal sealed class TrayController : IDisposable
 {
-    public TrayController(Form main, Action? restartWithUpdate) { }
-    internal void Restore(Form form) => throw new NotImplementedException();
-    internal void Hide(Form form) => throw new NotImplementedException();
-    internal void Exit() => throw new NotImplementedException();
-    internal void Track(Form form) => throw new NotImplementedException();
-    internal bool HideOnUserClose(FormClosingEventArgs e) => throw new NotImplementedException();
-    public void Dispose() { }
+    private readonly Form main;
+    private readonly NotifyIcon icon;
+    private readonly List<Form> tracked = new();
+    private bool exiting;
+    private bool disposed;
+
+    public TrayController(Form main, Action? restartWithUpdate)
+    {
+        this.main = main;
+        var menu = new ContextMenuStrip();
+        menu.Items.Add("Открыть", null, (_, _) => Restore(main));
+        if (restartWithUpdate is not null) menu.Items.Add("Перезапустить с обновлением", null, (_, _) => restartWithUpdate());
+        menu.Items.Add("Выход", null, (_, _) => Exit());
+        icon = new NotifyIcon { Icon = main.Icon, Text = "CyreRex", ContextMenuStrip = menu, Visible = true };
+        icon.DoubleClick += (_, _) => Restore(main);
+        if (main is TrayForm form) form.Tray = this;
+    }
+
+    internal void Restore(Form form)
+    {
+        form.Show();
+        if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
+        form.BringToFront();
+        form.Activate();
+    }
+
+    internal void Hide(Form form) => form.Hide();
+
+    /// <summary>Закрывает окна просмотра и главное окно; отменённое закрытие снимает намерение выйти.</summary>
+    internal void Exit()
+    {
+        if (exiting) return;
+        exiting = true;
+        foreach (var form in tracked.ToArray()) form.Close();
+        main.Close();
+        if (!main.IsDisposed) exiting = false;
+    }
+
+    internal void Track(Form form)
+    {
+        tracked.Add(form);
+        form.FormClosed += (_, _) => tracked.Remove(form);
+    }
+
+    /// <summary>Закрытие пользователем скрывает окно в трей; выход, завершение Windows и прочее проходят.</summary>
+    internal bool HideOnUserClose(FormClosingEventArgs e)
+    {
+        if (exiting || e.CloseReason != CloseReason.UserClosing) return false;
+        e.Cancel = true;
+        Hide(main);
+        return true;
+    }
+
+    public void Dispose()
+    {
+        if (disposed) return;
+        disposed = true;
+        if (main is TrayForm form && form.Tray == this) form.Tray = null;
+        icon.Visible = false;
+        icon.ContextMenuStrip?.Dispose();
+        icon.Dispose();
+    }
 }
 
 internal static class TrayTests
 {
-    internal static void Run() => throw new NotImplementedException();
+    static void Check(bool ok, string what) { if (!ok) throw new Exception("Tray: " + what); }
+
+    internal static void Run()
+    {
+        using var form = new TrayForm { Text = "CyreRex — тест трея" };
+        using var viewer = new TrayForm();
+        var tray = new TrayController(form, null);
+        int hostDisposed = 0;
+        var configuring = false;
+        // Как в MainForm: узел закрывается, только если закрытие не превратилось в скрытие.
+        form.FormClosing += (_, e) =>
+        {
+            if (configuring && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; return; }
+            if (e.Cancel || tray.HideOnUserClose(e)) return;
+            hostDisposed++;
+        };
+        form.FormClosed += (_, _) => tray.Dispose();
+        form.Show(); Application.DoEvents();
+        var handle = form.Handle;
+        form.Close();
+        Check(!form.Visible && !form.IsDisposed && form.Handle == handle && hostDisposed == 0,
+            "caption close must hide to the tray, keep the handle and the host");
+        tray.Restore(form);
+        var minimize = Message.Create(handle, 0x0112, (IntPtr)0xF020, IntPtr.Zero);
+        typeof(TrayForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [minimize]);
+        Check(!form.Visible && form.WindowState != FormWindowState.Minimized && form.Handle == handle,
+            "caption minimize must hide to the tray without minimizing");
+        tray.Restore(form);
+        configuring = true;
+        tray.Exit();
+        configuring = false;
+        Check(form.Visible && !form.IsDisposed && hostDisposed == 0, "cancelled exit must keep the window");
+        form.Close();
+        Check(!form.Visible && !form.IsDisposed, "after a cancelled exit a close must hide again");
+        var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        Check(!tray.HideOnUserClose(shutdown) && !shutdown.Cancel, "Windows shutdown must pass");
+        tray.Track(viewer);
+        viewer.Show();
+        tray.Exit();
+        tray.Exit();
+        tray.Dispose();
+        Check(form.IsDisposed && viewer.IsDisposed && hostDisposed == 1, "tray exit must close the windows and dispose the host once");
+    }
 }
