@@ -27,6 +27,7 @@ NOTHING(OpenProcessToken)     /* advapi32 */
 NOTHING(DuplicateTokenEx)
 NOTHING(SetTokenInformation)
 NOTHING(CreateProcessAsUserW)
+NOTHING(SHChangeNotify)       /* shell32: no icon cache to refresh */
 
 typedef struct
 {
