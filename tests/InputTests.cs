@@ -39,6 +39,17 @@ internal static class InputTests
         input.Apply(new InputEvent("release", 0, 0, 0, false), -1);
         Check(writes.Single().OrderBy(flags => flags).SequenceEqual([2U, 3U]), "Focus loss releases exactly the held keys");
 
+        // The viewer sends the bare virtual-key code for a shifted key (Mono's KeyValue carries the modifiers).
+        using (var view = new ScreenView())
+        {
+            var sent = new List<InputEvent>();
+            view.KeyInput += sent.Add;
+            foreach (var key in new[] { Keys.ShiftKey | Keys.Shift, Keys.A | Keys.Shift })
+                typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                    .Invoke(view, [new KeyEventArgs(key)]);
+            Check(sent.Select(e => e.Code).SequenceEqual([0x10, 0x41]), "Shift+A must reach the host as VK_SHIFT and VK_A");
+        }
+
         // Real injection: the image's edges land on the monitor's first and last pixels.
         var real = new InputController();
         var screen = Desktop.Bounds(0);

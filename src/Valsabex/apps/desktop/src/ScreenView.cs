@@ -23,14 +23,14 @@ sealed class ScreenView : PictureBox
       }
       else
       {
-        KeyInput?.Invoke(new InputEvent("key", 0, 0, e.KeyValue, true));
+        KeyInput?.Invoke(new InputEvent("key", 0, 0, (int)e.KeyCode, true));
         e.Handled = true;
       }
     };
     KeyUp += (_, e) =>
     {
       if (consumed.Remove(e.KeyCode)) e.Handled = true;
-      else { KeyInput?.Invoke(new InputEvent("key", 0, 0, e.KeyValue, false)); e.Handled = true; }
+      else { KeyInput?.Invoke(new InputEvent("key", 0, 0, (int)e.KeyCode, false)); e.Handled = true; }
     };
     KeyPress += (_, e) => e.Handled = true;
     LostFocus += (_, _) => consumed.Clear();
