@@ -8,6 +8,14 @@ internal static class TrayTests
 
     internal static void Run()
     {
+        // Как ClipboardTests: окна теста не оставляют синхронизацию WinForms потоку самопроверки.
+        var context = SynchronizationContext.Current;
+        try { Lifecycle(); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+    }
+
+    private static void Lifecycle()
+    {
         using var form = new TrayForm { Text = "CyreRex — тест трея" };
         using var viewer = new TrayForm();
         var tray = new TrayController(form, null);
