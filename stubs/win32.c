@@ -1,15 +1,19 @@
 /* Stands in for the Windows DLLs (user32, gdi32, …) that SymeRex calls through DllImport.
    Built by SymeRex.csproj into libwin32.so; App.config maps each DLL to it with <dllmap>.
    SendInput injects through XTest, GetForegroundWindow answers the X input focus,
-   GetClipboardSequenceNumber counts CLIPBOARD owner changes (XFixes). Everything else answers
-   as Windows does when there is nothing to report: one NOTHING(name) line per entry point. */
+   GetClipboardSequenceNumber counts CLIPBOARD owner changes (XFixes), and SetClipboardTarget,
+   GetClipboardOwner, GetClipboardTarget (at the end) serve stubs/Clipboard.cs. Everything else
+   answers as Windows does when there is nothing to report: one NOTHING(name) line per entry point. */
 #include <X11/Xlib.h>
+#include <X11/Xatom.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/Xfixes.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
+#include <string.h>
 
 /* Answers 0 (FALSE, NULL) whatever the arguments; the caller's arguments are ignored. */
 #define NOTHING(name) intptr_t name() { return 0; }
@@ -146,3 +150,109 @@ intptr_t OpenInputDesktop(void)
 }
 
 int CloseDesktop(void) { return 1; }
+
+/* CLIPBOARD for stubs/Clipboard.cs: Mono offers no file list to other X clients and misreads their
+   text. SetClipboardTarget owns the selection on its own connection and thread, answering TARGETS
+   and its one target (text/uri-list for a file list) until another client takes it (SelectionClear). */
+typedef struct { Display *d; Atom target; char *data; int length; } Owner;
+
+static void *serve_clipboard(void *arg)
+{
+    Owner *o = arg;
+    Atom targets = XInternAtom(o->d, "TARGETS", False), offered[] = {targets, o->target};
+    XEvent e;
+    for (XNextEvent(o->d, &e); e.type != SelectionClear; XNextEvent(o->d, &e))
+    {
+        if (e.type != SelectionRequest) continue;
+        XSelectionRequestEvent *r = &e.xselectionrequest;
+        XSelectionEvent reply = {SelectionNotify, 0, True, o->d, r->requestor, r->selection, r->target, None, r->time};
+        Atom property = r->property ? r->property : r->target;
+        if (r->target == targets)
+            XChangeProperty(o->d, r->requestor, property, XA_ATOM, 32, PropModeReplace, (unsigned char *)offered, 2);
+        else if (r->target == o->target)
+            XChangeProperty(o->d, r->requestor, property, o->target, 8, PropModeReplace, (unsigned char *)o->data, o->length);
+        if (r->target == targets || r->target == o->target) reply.property = property;
+        XSendEvent(o->d, r->requestor, False, NoEventMask, (XEvent *)&reply);
+        XFlush(o->d);
+    }
+    XCloseDisplay(o->d);
+    free(o->data);
+    free(o);
+    return NULL;
+}
+
+/* TRUE once this process owns CLIPBOARD, offering `length` bytes of `data` as `target`. */
+int SetClipboardTarget(const char *target, const char *data, int length)
+{
+    pthread_t thread;
+    Owner *o = calloc(1, sizeof *o);
+    if (o) o->d = XOpenDisplay(NULL);
+    if (o && o->d && (o->data = malloc(length + 1)))
+    {
+        memcpy(o->data, data, length);
+        o->length = length;
+        o->target = XInternAtom(o->d, target, False);
+        Window w = XCreateSimpleWindow(o->d, DefaultRootWindow(o->d), 0, 0, 1, 1, 0, 0, 0);
+        Atom clipboard = XInternAtom(o->d, "CLIPBOARD", False);
+        XSetSelectionOwner(o->d, clipboard, w, CurrentTime);
+        if (XGetSelectionOwner(o->d, clipboard) == w && pthread_create(&thread, NULL, serve_clipboard, o) == 0)
+            return pthread_detach(thread) == 0;
+    }
+    if (o && o->d) XCloseDisplay(o->d);
+    if (o) free(o->data);
+    free(o);
+    return 0;
+}
+
+/* The X window that owns CLIPBOARD, None when nobody does. */
+unsigned long GetClipboardOwner(void)
+{
+    Window owner = None;
+    pthread_mutex_lock(&lock);
+    Display *d = display();
+    if (d) owner = XGetSelectionOwner(d, XInternAtom(d, "CLIPBOARD", False));
+    pthread_mutex_unlock(&lock);
+    return owner;
+}
+
+/* CLIPBOARD converted to `target`, NULL if the owner refuses or does not answer within 2 s (no INCR).
+   TARGETS comes back as atom names, one a line. The bytes stay valid until this thread's next call. */
+const char *GetClipboardTarget(const char *target, int *length)
+{
+    static __thread char *result;
+    XEvent e = {0};
+    free(result);
+    result = NULL;
+    *length = 0;
+    Display *d = XOpenDisplay(NULL);
+    if (!d) return NULL;
+    Window w = XCreateSimpleWindow(d, DefaultRootWindow(d), 0, 0, 1, 1, 0, 0, 0);
+    Atom property = XInternAtom(d, "SYMEREX_CLIPBOARD", False);
+    XConvertSelection(d, XInternAtom(d, "CLIPBOARD", False), XInternAtom(d, target, False), property, w, CurrentTime);
+    struct pollfd wait = {ConnectionNumber(d), POLLIN, 0};
+    for (int waited = 0; e.type != SelectionNotify && waited < 2000;)
+        if (XPending(d)) XNextEvent(d, &e);
+        else if (poll(&wait, 1, 50) == 0) waited += 50;
+    Atom type;
+    int format;
+    unsigned long count, after;
+    unsigned char *data = NULL;
+    if (e.type == SelectionNotify && e.xselection.property != None &&
+        XGetWindowProperty(d, w, property, 0, 0x7FFFFFF, True, AnyPropertyType, &type, &format, &count, &after, &data) == Success && data)
+    {
+        char **names = type == XA_ATOM && format == 32 && count ? calloc(count, sizeof *names) : NULL;
+        if (names && XGetAtomNames(d, (Atom *)data, (int)count, names))
+        {
+            for (unsigned long i = 0; i < count; i++) *length += strlen(names[i]) + 1;
+            char *at = result = malloc(*length + 1);
+            for (unsigned long i = 0; i < count; i++) at = at ? stpcpy(stpcpy(at, names[i]), "\n") : NULL, XFree(names[i]);
+            if (!at) *length = 0;
+        }
+        else if (format == 8 && (result = malloc(count + 1)))
+            memcpy(result, data, *length = (int)count);
+        free(names);
+        XFree(data);
+    }
+    XCloseDisplay(d);
+    return result;
+}

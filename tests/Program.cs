@@ -14,6 +14,7 @@ var suites = new (string Name, Func<Task> Run)[]
     ("ConnectionArchiveTests", () => Sync(ConnectionArchiveTests.Run)),
     ("ConnectionRaceTests", ConnectionRaceTests.Run),
     ("ClipboardTests", ClipboardTests.Run),
+    ("ClipboardProcessTests", ClipboardProcessTests.Run),
     ("UpdaterTests", UpdaterTests.Run),
     ("DnsRetryTests", DnsRetryTests.Run),
     ("HostTests", HostTests.Run),
