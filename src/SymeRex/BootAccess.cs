@@ -160,9 +160,7 @@ internal static class BootAccess
         catch (PlatformNotSupportedException) { }
         var data = JsonSerializer.SerializeToUtf8Bytes(new BootData(settings.Secret, ServerSettings.Load(),
             certificate.Export(X509ContentType.Pfx)));
-        var temp = DataPath + ".tmp";
-        File.WriteAllBytes(temp, Storage.Protect(data, true, machine: true));
-        File.Move(temp, DataPath, true);
+        Storage.WriteAtomic(DataPath, Storage.Protect(data, true, machine: true));
     }
 
     static void Sc(params string[] args)
@@ -190,8 +188,6 @@ internal static class BootNative
     [DllImport("advapi32.dll", EntryPoint = "CreateProcessAsUserW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool CreateProcessAsUser(IntPtr token, string? application, StringBuilder command, IntPtr processAttributes,
         IntPtr threadAttributes, bool inherit, int flags, IntPtr environment, string directory, ref StartupInfo startup, out ProcessInformation info);
-    [DllImport("user32.dll", SetLastError = true)] private static extern IntPtr OpenInputDesktop(int flags, bool inherit, uint access);
-    [DllImport("user32.dll")] private static extern bool CloseDesktop(IntPtr desktop);
     [DllImport("user32.dll", EntryPoint = "GetUserObjectInformationW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool GetUserObjectInformation(IntPtr handle, int index, StringBuilder name, int length, out int needed);
 
@@ -207,7 +203,7 @@ internal static class BootNative
     /// <summary>Рабочий стол ввода — экран входа (Winlogon).</summary>
     internal static bool LoginDesktop()
     {
-        var desktop = OpenInputDesktop(0, false, 0x0001 /*DESKTOP_READOBJECTS*/);
+        var desktop = DesktopAccess.OpenInputDesktop(0, false, 0x0001 /*DESKTOP_READOBJECTS*/);
         if (desktop == IntPtr.Zero) return false;
         try
         {
@@ -215,7 +211,7 @@ internal static class BootNative
             return GetUserObjectInformation(desktop, 2 /*UOI_NAME*/, name, name.Capacity * 2, out _) &&
                 string.Equals(name.ToString(), "Winlogon", StringComparison.OrdinalIgnoreCase);
         }
-        finally { CloseDesktop(desktop); }
+        finally { DesktopAccess.CloseDesktop(desktop); }
     }
 
     /// <summary>Агент в сеансе консоли: маркер SYSTEM с номером сеанса, рабочий стол winsta0\Winlogon.</summary>

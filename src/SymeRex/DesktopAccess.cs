@@ -6,8 +6,8 @@ namespace SymeRex;
 /// <summary>Рабочий стол ввода недоступен, пока открыт запрос UAC или экран блокировки.</summary>
 internal static class DesktopAccess
 {
-    [DllImport("user32.dll", SetLastError = true)] private static extern IntPtr OpenInputDesktop(int flags, bool inherit, uint access);
-    [DllImport("user32.dll")] private static extern bool CloseDesktop(IntPtr desktop);
+    [DllImport("user32.dll", SetLastError = true)] internal static extern IntPtr OpenInputDesktop(int flags, bool inherit, uint access);
+    [DllImport("user32.dll")] internal static extern bool CloseDesktop(IntPtr desktop);
 
     internal static void Require()
     {

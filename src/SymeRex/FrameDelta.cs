@@ -118,7 +118,7 @@ internal sealed class FrameDelta
         return new Bitmap(image);
     }
 
-    private static byte[] Pixels(Bitmap bitmap)
+    internal static byte[] Pixels(Bitmap bitmap)
     {
         var data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
         try

@@ -1,5 +1,3 @@
-using System.Drawing.Imaging;
-
 namespace SymeRex;
 
 internal static class FrameDeltaTests
@@ -24,7 +22,7 @@ internal static class FrameDeltaTests
         if (!FrameDelta.IsDelta(delta) || delta.Length * 4 > edited.Length) throw new Exception("A small edit must travel as a small delta");
         using (var rebuilt = (Bitmap)FrameDelta.Decode(delta, shown, true))
         using (var expected = (Bitmap)FrameDelta.Decode(edited, null, true))
-            if (!Pixels(rebuilt).SequenceEqual(Pixels(expected))) throw new Exception("A delta must rebuild the full frame exactly");
+            if (!FrameDelta.Pixels(rebuilt).SequenceEqual(FrameDelta.Pixels(expected))) throw new Exception("A delta must rebuild the full frame exactly");
 
         foreach (var broken in new[] { delta.Take(delta.Length - 4).ToArray(), delta.Take(20).ToArray(), Patched(delta, 4, 999), Patched(delta, 16, 5000) })
             Refused(() => FrameDelta.Decode(broken, shown, true), "A cut or inconsistent delta was accepted");
@@ -51,17 +49,5 @@ internal static class FrameDeltaTests
         try { decode(); }
         catch (InvalidDataException) { return; }
         throw new Exception(message);
-    }
-
-    private static byte[] Pixels(Bitmap bitmap)
-    {
-        var data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-        try
-        {
-            var pixels = new byte[data.Stride * bitmap.Height];
-            System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
-            return pixels;
-        }
-        finally { bitmap.UnlockBits(data); }
     }
 }

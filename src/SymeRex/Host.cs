@@ -108,7 +108,7 @@ internal sealed class Host : IDisposable
     }
 
     /// <summary>Один входящий канал: TLS, код доступа, затем экран, ввод, файлы или буфер.</summary>
-    internal async Task Serve(IDisposable owner, Stream transport, CancellationToken ct)
+    private async Task Serve(IDisposable owner, Stream transport, CancellationToken ct)
     {
         var ssl = new SslStream(transport, false);
         open[owner] = true; open[ssl] = true;

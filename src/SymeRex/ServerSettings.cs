@@ -27,14 +27,7 @@ internal static class ServerSettings
     internal static void Save(ServerOptions options)
     {
         Validate(options);
-        Directory.CreateDirectory(Storage.Root);
-        var temp = FilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(options, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temp, FilePath, true);
-        }
-        finally { if (File.Exists(temp)) File.Delete(temp); }
+        Storage.WriteAtomic(FilePath, JsonSerializer.SerializeToUtf8Bytes(options, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>Прежние версии хранили адреса серверов по IP.</summary>
