@@ -1,14 +1,32 @@
 // Stand-in: .NET 5–10 runtime members that net48 and Polyfill lack, and Mono's gaps
 // (Environment.ProcessPath must name SymeRex.exe, not mono; WindowsIdentity.User throws
-// NotImplementedException under Mono). Only the members the program calls.
+// NotImplementedException under Mono; Path.GetInvalidFileNameChars answers Unix's two characters,
+// so under Mono a Harmony prefix answers Windows' set). Only the members the program calls.
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Security.Principal;
+using HarmonyLib;
 
 namespace SymeRex;
 
 internal static class RuntimeStubs
 {
+    [ModuleInitializer]
+    internal static void Install()
+    {
+        if (Type.GetType("Mono.Runtime") is null) return;
+        new Harmony("SymeRex.stubs.Runtime").Patch(AccessTools.Method(typeof(Path), nameof(Path.GetInvalidFileNameChars)),
+            prefix: new HarmonyMethod(typeof(RuntimeStubs), nameof(GetInvalidFileNameChars)));
+    }
+
+    // Windows' characters that no file name may hold: control characters and " < > | : * ? \ /
+    static bool GetInvalidFileNameChars(ref char[] __result)
+    {
+        __result = [.. Enumerable.Range(0, 32).Select(c => (char)c), .. "\"<>|:*?\\/"];
+        return false;
+    }
+
     extension(Environment)
     {
         /// <summary>Milliseconds since the system started.</summary>

@@ -28,6 +28,7 @@ var suites = new (string Name, Func<Task> Run)[]
     ("ServerSettingsTests", () => Sync(JobTests.ServerSettingsRules)),
     ("InputTests", () => Sync(InputTests.Run)),
     ("TrayTests", () => Sync(TrayTests.Run)),
+    ("ElevatedStartupTests", () => Sync(ElevatedStartupTests.Run)),
     ("StartupTests", () => Sync(StartupTests.Run)),
     ("ActivationTests", () => Sync(Activation)),
 };
