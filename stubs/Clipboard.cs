@@ -3,8 +3,9 @@
 // clipboard it takes another client's text for its own serialized format (SerializationException)
 // or answers its own stale text.
 // Under Mono the Clipboard calls the program makes go through the X11 CLIPBOARD selection instead
-// (stubs/win32.c): file lists as text/uri-list, text as UTF8_STRING. While this process's Mono owns
-// the clipboard (its own SetText), Mono's own answers stand. Harmony prefixes, installed at load.
+// (stubs/win32.c): file lists as text/uri-list, text as UTF8_STRING, and so does GetDataObject, which
+// Mono's TextBox paste (Ctrl+V, context menu) reads. While this process's Mono owns the clipboard (its
+// own SetText), Mono's own answers stand. Harmony prefixes, installed at load.
 using System.Collections.Specialized;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -30,6 +31,7 @@ internal static class ClipboardStub
         foreach (var name in new[] { nameof(SetFileDropList), nameof(ContainsFileDropList), nameof(GetFileDropList), nameof(ContainsText), nameof(GetText) })
             harmony.Patch(AccessTools.Method(typeof(Clipboard), name, name == nameof(SetFileDropList) ? [typeof(StringCollection)] : Type.EmptyTypes),
                 prefix: new HarmonyMethod(typeof(ClipboardStub), name));
+        harmony.Patch(AccessTools.Method(typeof(Clipboard), nameof(GetDataObject), [typeof(bool)]), prefix: new HarmonyMethod(typeof(ClipboardStub), nameof(GetDataObject)));
     }
 
     // Mono's own window owns CLIPBOARD; Mono sets the owner without flushing, so flush its connection first.
@@ -88,6 +90,13 @@ internal static class ClipboardStub
     {
         if (MonoOwns()) return true;
         __result = Target("UTF8_STRING") ?? "";
+        return false;
+    }
+
+    static bool GetDataObject(ref IDataObject __result)
+    {
+        if (MonoOwns()) return true;
+        __result = Target("UTF8_STRING") is { } text ? new DataObject(DataFormats.UnicodeText, text) : new DataObject();
         return false;
     }
 }
