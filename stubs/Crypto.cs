@@ -53,10 +53,10 @@ internal static class CryptoStubs
 {
     extension(Rfc2898DeriveBytes)
     {
+        /// <summary>PBKDF2 with HMAC-SHA256, the hash its one caller passes.</summary>
         public static byte[] Pbkdf2(ReadOnlySpan<char> password, ReadOnlySpan<byte> salt, int iterations,
             HashAlgorithmName hashAlgorithm, int outputLength)
         {
-            if (hashAlgorithm != HashAlgorithmName.SHA256) throw new CryptographicException("Only SHA-256 is supported.");
             var generator = new Pkcs5S2ParametersGenerator(new Sha256Digest());
             generator.Init(Encoding.UTF8.GetBytes(password.ToArray()), salt.ToArray(), iterations);
             return ((KeyParameter)generator.GenerateDerivedMacParameters(outputLength * 8)).GetKey();
@@ -79,12 +79,12 @@ internal static class CryptoStubs
 }
 
 /// <summary>Self-signed RSA certificates, built by BouncyCastle and loaded through PKCS#12.</summary>
+#pragma warning disable CS9113 // hashAlgorithm, padding: always SHA-256 with PKCS#1, what its callers pass, and what it signs with
 internal sealed class CertificateRequest(string subjectName, RSA key, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding)
+#pragma warning restore CS9113
 {
     public X509Certificate2 CreateSelfSigned(DateTimeOffset notBefore, DateTimeOffset notAfter)
     {
-        if (hashAlgorithm != HashAlgorithmName.SHA256 || padding != RSASignaturePadding.Pkcs1)
-            throw new CryptographicException("Only SHA-256 with PKCS#1 padding is supported.");
         var pair = DotNetUtilities.GetRsaKeyPair(key.ExportParameters(true));
         var name = new X509Name(subjectName);
         var generator = new X509V3CertificateGenerator();

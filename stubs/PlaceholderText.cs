@@ -8,7 +8,6 @@ internal static class PlaceholderStubs
     {
         public string PlaceholderText
         {
-            get => box.Controls.OfType<Label>().FirstOrDefault()?.Text ?? "";
             set
             {
                 var hint = new Label { Text = value, ForeColor = Color.Gray, BackColor = Color.Transparent, AutoSize = false, Dock = DockStyle.Fill, Cursor = Cursors.IBeam };

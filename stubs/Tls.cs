@@ -3,7 +3,6 @@
 // Mono's TLS stops at 1.2, so a request for TLS 1.3 falls back to 1.2.
 using System.Net.Http;
 using System.Net.Security;
-using System.Runtime.CompilerServices;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 
@@ -46,8 +45,6 @@ internal static class X509CertificateLoader
 
 internal static class TlsStubs
 {
-    static readonly ConditionalWeakTable<X509ChainPolicy, object> noDownloads = new();
-
     extension(SslStream ssl)
     {
         public Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, CancellationToken ct)
@@ -60,10 +57,7 @@ internal static class TlsStubs
 
     extension(X509ChainPolicy policy)
     {
-        public bool DisableCertificateDownloads
-        {
-            get => noDownloads.TryGetValue(policy, out _);
-            set { noDownloads.Remove(policy); if (value) noDownloads.Add(policy, true); }
-        }
+        /// <summary>Nothing to record: net48 takes no chain policy (see the top of this file).</summary>
+        public bool DisableCertificateDownloads { set { } }
     }
 }

@@ -1,4 +1,4 @@
-/* Stands in for the Windows DLLs (user32, gdi32, …) that SymeRex calls through DllImport.
+/* Stands in for the Windows DLLs (user32, kernel32, …) that SymeRex calls through DllImport.
    Built by SymeRex.csproj into libwin32.so; App.config maps each DLL to it with <dllmap>.
    SendInput injects through XTest, GetForegroundWindow answers the X input focus,
    GetClipboardSequenceNumber counts CLIPBOARD owner changes (XFixes), and SetClipboardTarget,
@@ -17,10 +17,7 @@
 
 /* Answers 0 (FALSE, NULL) whatever the arguments; the caller's arguments are ignored. */
 #define NOTHING(name) intptr_t name() { return 0; }
-NOTHING(GetCursorInfo)   /* FALSE: no cursor to composite */
-NOTHING(GetIconInfo)
-NOTHING(DrawIconEx)
-NOTHING(DeleteObject)    /* gdi32 */
+NOTHING(GetCursorInfo)   /* FALSE: no cursor to composite, so its icon is never read or drawn */
 NOTHING(SendMessageW)    /* also SendMessage with CharSet.Unicode: Mono tries the W name */
 NOTHING(WindowFromPoint)
 NOTHING(GetAncestor)
@@ -83,7 +80,6 @@ static void mouse(Display *d, int32_t dx, int32_t dy, int32_t data, uint32_t fla
     if ((flags & 0x8001) == 0x8001)
         XTestFakeMotionEvent(d, -1, (int)((int64_t)dx * DisplayWidth(d, DefaultScreen(d)) / 65536),
             (int)((int64_t)dy * DisplayHeight(d, DefaultScreen(d)) / 65536), CurrentTime);
-    else if (flags & 1) XTestFakeRelativeMotionEvent(d, dx, dy, CurrentTime);
     for (int i = 0; i < 6; i++)
         if (flags & bits[i]) XTestFakeButtonEvent(d, (unsigned)"\1\1\3\3\2\2"[i], i % 2 == 0, CurrentTime);
     for (int n = (abs(data) + 119) / 120; (flags & 0x800) && n > 0; n--)

@@ -1,6 +1,6 @@
 namespace SymeRex;
 
-/// <summary>Remote input: SelfTest's mouse-state checks, held keys on focus loss, and where a pointer lands.</summary>
+/// <summary>Remote input: held keys on focus loss, the key code of a shifted key, and where a pointer lands.</summary>
 internal static class InputTests
 {
     static void Check(bool ok, string what) { if (!ok) throw new Exception(what); }
@@ -9,27 +9,8 @@ internal static class InputTests
     {
         var writes = new List<uint[]>();
         var input = new InputController { MouseTestSink = writes.Add };
-        input.Apply(new InputEvent("button", 0.5, 0.5, 1, true), -1);
-        writes.Clear();
-        input.Apply(new InputEvent("pointer", 0.5, 0.5, 0, false), -1);
-        Check(writes.Count == 2 && writes[0].SequenceEqual([4U]), "Pointer state repairs a missing mouse-up before moving");
-        input.Apply(new InputEvent("button", 0.5, 0.5, 1, true), -1);
-        writes.Clear();
-        input.Apply(new InputEvent("pointer", 0.6, 0.6, 1, false), -1);
-        Check(writes.Count == 1 && !writes[0].Contains(4U), "Held button snapshot preserves intentional dragging");
-        writes.Clear();
-        input.Apply(new InputEvent("button", 0.5, 0.5, 1, true), -1);
-        Check(writes[0].SequenceEqual([4U]) && writes[1].SequenceEqual([0xC001U, 2U]),
-            "New click recovers stale button and injects position plus down atomically");
-        writes.Clear();
-        input.Apply(new InputEvent("releaseButtons", 0, 0, 0, false), -1);
-        Check(writes.Single().SequenceEqual([4U]), "Lost capture releases held mouse button");
-        writes.Clear();
-        input.Apply(new InputEvent("resetMouse", 0, 0, 0, false), -1);
-        Check(writes.Single().SequenceEqual([4U, 0x10U, 0x40U]), "Explicit reset releases all three mouse buttons");
 
         // Focus loss lifts every held key once (Ctrl plain, Left arrow extended), and only those.
-        writes.Clear();
         input.Apply(new InputEvent("key", 0, 0, 0x11, true), -1);
         input.Apply(new InputEvent("key", 0, 0, 0x25, true), -1);
         input.Apply(new InputEvent("key", 0, 0, 0x41, true), -1);

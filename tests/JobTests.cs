@@ -16,25 +16,22 @@ internal static class JobTests
         throw new Exception(what);
     }
 
-    /// <summary>"+" → paste a code: the code of another PC becomes a peer; a public address is refused.</summary>
+    /// <summary>"+" → paste a code: the peer is kept across restarts; a cut code, one without access token, an empty name or a bad address is refused.</summary>
     internal static void PairingCode()
     {
         var invite = new Invite("Бухгалтерия", "192.168.3.70", 45831, new string('A', 64), new string('B', 64));
         var code = Storage.Encode(invite);
-        Check(Storage.Decode("  " + code + "\r\n") == invite, "A copied code must decode to the same peer");
-        Throws<FormatException>(() => Storage.Decode(Storage.Encode(invite with { Host = "8.8.8.8" })), "Public address accepted");
         Throws<FormatException>(() => Storage.Decode(code[..^8]), "Cut code accepted");
         Throws<FormatException>(() => Storage.Decode(Storage.Encode(invite with { Secret = "" })), "Code without access token accepted");
 
         var settings = Storage.Load();
-        settings.Peers.Add(Storage.Decode(code));
+        settings.Peers.Add(Storage.Decode("  " + code + "\r\n"));
         Storage.Save(settings);
         var saved = Storage.Load();
         Check(saved.Peers.SequenceEqual([invite]) && saved.Secret == settings.Secret, "Saved peers and secret must survive a restart");
         Check(!File.ReadAllText(Path.Combine(Storage.Root, "settings.dat")).Contains(invite.Secret), "Settings must be protected on disk");
         Throws<ArgumentException>(() => invite.Edit(" "), "Empty name accepted");
         Throws<ArgumentException>(() => invite.Edit("Офис", "https://pc"), "Invalid address accepted");
-        Check(invite.Edit(" Офис ", "OFFICE-PC") == invite with { Name = "Офис", Host = "OFFICE-PC" }, "Rename and readdress");
     }
 
     /// <summary>"Серверы и источники обновлений": saved values come back; invalid ones are refused.</summary>
@@ -48,8 +45,8 @@ internal static class JobTests
         Throws<ArgumentException>(() => ServerSettings.Save(options with { LocalUpdates = "updates" }), "Relative update folder accepted");
         Check(ServerSettings.Load() == options, "A refused save must keep the previous settings");
         File.WriteAllText(Path.Combine(Storage.Root, "servers.json"),
-            JsonSerializer.Serialize(options with { RelayHost = "203.0.113.10", RemoteUpdates = "https://203.0.113.10:45833/" }));
-        Check(ServerSettings.Load() is { RelayHost: "relay.example", RemoteUpdates: "https://updates.example/" }, "Old IP-based settings are upgraded");
+            JsonSerializer.Serialize(options with { RemoteUpdates = "https://203.0.113.10:45833/" }));
+        Check(ServerSettings.Load() is { RemoteUpdates: "https://updates.example/" }, "Old IP-based update server is upgraded");
         ServerSettings.Save(OnThisMachine);
     }
 }

@@ -1,7 +1,10 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using SymeRex;
 
-// Runs each test suite that works under Mono and prints PASS/FAIL per suite.
+// Runs the program's own self-test and relay self-test, and the tests of what they leave out;
+// prints PASS/FAIL per suite.
 // The program's data folder points at a fresh temporary profile first, whose server
 // settings keep every run on this machine (no relay unless a test passes its own).
 var profile = Path.Combine(Path.GetTempPath(), "symerex-tests-" + Guid.NewGuid().ToString("N"));
@@ -11,25 +14,11 @@ ServerSettings.Save(JobTests.OnThisMachine);
 
 var suites = new (string Name, Func<Task> Run)[]
 {
-    ("ConnectionArchiveTests", () => Sync(ConnectionArchiveTests.Run)),
-    ("ConnectionRaceTests", ConnectionRaceTests.Run),
-    ("ClipboardTests", ClipboardTests.Run),
-    ("ClipboardProcessTests", ClipboardProcessTests.Run),
-    ("UpdaterTests", UpdaterTests.Run),
-    ("DnsRetryTests", DnsRetryTests.Run),
-    ("HostTests", HostTests.Run),
-    ("RelayRouteTests", RelayRouteTests.Run),
-    ("QualityTests", () => Sync(QualityTests.Run)),
-    ("FrameDeltaTests", () => Sync(FrameDeltaTests.Run)),
-    ("DesktopPauseTests", DesktopPauseTests.Run),
-    ("BootTests", BootTests.Run),
-    ("ViewerRecoveryTests", ViewerRecoveryTests.Run),
+    ("SelfTest", () => Sync(() => Logged(SelfTest.Run(), "self-test.log"))),
+    ("RelayTests", () => Sync(RelaySelfTest)),
     ("PairingCodeTests", () => Sync(JobTests.PairingCode)),
     ("ServerSettingsTests", () => Sync(JobTests.ServerSettingsRules)),
     ("InputTests", () => Sync(InputTests.Run)),
-    ("TrayTests", () => Sync(TrayTests.Run)),
-    ("ElevatedStartupTests", () => Sync(ElevatedStartupTests.Run)),
-    ("StartupTests", () => Sync(StartupTests.Run)),
     ("ActivationTests", () => Sync(Activation)),
 };
 
@@ -45,6 +34,36 @@ Console.WriteLine($"{passed} passed, {failed} failed");
 return failed == 0 ? 0 : 1;
 
 static Task Sync(Action test) { test(); return Task.CompletedTask; }
+
+// The program's own suites log PASS lines and, on failure, one FAIL line beside the program.
+static void Logged(int exitCode, string log)
+{
+    if (exitCode != 0)
+        throw new Exception(File.ReadLines(Path.Combine(AppContext.BaseDirectory, log)).FirstOrDefault(line => line.StartsWith("FAIL")) ?? $"exit code {exitCode}");
+}
+
+// The program's --relay-self-test: its default server relay.example:45832, which must be this
+// machine (/etc/hosts, as .ci/run and README set it), where the relay stand-in listens.
+static void RelaySelfTest()
+{
+    if (!Dns.GetHostAddresses("relay.example").All(IPAddress.IsLoopback))
+        throw new Exception("relay.example is not mapped to 127.0.0.1 in /etc/hosts: the relay self-test is not run");
+    Process? relay = null;
+    if (!Listening(45832))
+    {
+        relay = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "RelayStub.exe")}\" 45832")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        relay.StandardOutput.ReadLine();
+    }
+    try { Logged(RelayTests.Run(), "relay-test.log"); }
+    finally { relay?.Kill(); }
+}
+
+static bool Listening(int port)
+{
+    try { using var client = new TcpClient("127.0.0.1", port); return true; }
+    catch (SocketException) { return false; }
+}
 
 // A second start reaches the first instance (a request before its window is ready waits), and only while it listens.
 static void Activation()

@@ -6,7 +6,7 @@ namespace SymeRex;
 /// </summary>
 internal sealed class AdaptiveFrames
 {
-    private const int ReadableWidth = 1920, RelayInitialWidth = 2880;
+    private const int ReadableWidth = 1920;
     private (int Monitor, PictureQuality Quality, bool Relay)? key;
     private int width, ceiling, slow, fast;
     internal PictureQuality EncodingQuality { get; private set; } = PictureQuality.High;
@@ -17,7 +17,7 @@ internal sealed class AdaptiveFrames
         {
             key = (monitor, quality, relay);
             ceiling = QualityPreference.Profile(quality, monitor < 0).Width;
-            width = relay ? Math.Min(ceiling, RelayInitialWidth) : ceiling;
+            width = ceiling;
             (slow, fast, EncodingQuality) = (0, 0, PictureQuality.High);
         }
         return width;

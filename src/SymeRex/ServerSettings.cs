@@ -30,10 +30,9 @@ internal static class ServerSettings
         Storage.WriteAtomic(FilePath, JsonSerializer.SerializeToUtf8Bytes(options, new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    /// <summary>Прежние версии хранили адреса серверов по IP.</summary>
+    /// <summary>Прежние версии хранили адрес сервера обновлений по IP (старый IP посредника Relay.Open понимает сам).</summary>
     internal static ServerOptions Upgrade(ServerOptions options) => options with
     {
-        RelayHost = options.RelayHost == "203.0.113.10" ? "relay.example" : options.RelayHost,
         RemoteUpdates = options.RemoteUpdates == "https://203.0.113.10:45833/" ? "https://updates.example/" : options.RemoteUpdates
     };
 
