@@ -35,8 +35,11 @@ internal sealed class SocketsHttpHandler : HttpClientHandler
 internal static class X509CertificateLoader
 {
     // Mono exports PKCS#12 without a password that its own btls cannot import: BouncyCastle reads it.
+    // Mono writes a key's integers at their RSAParameters length, now and then with a leading zero
+    // byte that strict DER forbids: BouncyCastle is told to accept them.
     public static X509Certificate2 LoadPkcs12(byte[] data, string? password, X509KeyStorageFlags flags)
     {
+        Environment.SetEnvironmentVariable(Org.BouncyCastle.Asn1.DerInteger.AllowUnsafeProperty, "true");
         var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
         store.Load(new MemoryStream(data), (password ?? "").ToCharArray());
         return CertificateRequest.Load(store, flags);
