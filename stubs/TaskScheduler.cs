@@ -3,7 +3,7 @@
 // COM, so under Mono Harmony prefixes (installed at load) answer this stand-in's type for that
 // ProgID and let Marshal.ReleaseComObject (FinalReleaseComObject's loop) accept its objects.
 // Registered tasks are kept as XML files in its own folder, TaskScheduler under the user's data
-// folder (a subfolder per task folder path), so they outlast the process.
+// folder (Connect creates it; the program uses only the root task folder), so they outlast the process.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
@@ -56,7 +56,6 @@ internal sealed class TaskFolder(string directory)
         if (XDocument.Parse(xml).Root?.Name != ElevatedStartup.Ns + "Task")
             throw new COMException("The task XML is malformed.", unchecked((int)0x80041318));
         if ((flags & ValidateOnly) != 0) return null;
-        Directory.CreateDirectory(directory);
         System.IO.File.WriteAllText(File(name), xml);
         return new(xml);
     }
