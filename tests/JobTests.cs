@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 
 namespace SymeRex;
@@ -48,5 +51,33 @@ internal static class JobTests
             JsonSerializer.Serialize(options with { RemoteUpdates = "https://203.0.113.10:45833/" }));
         Check(ServerSettings.Load() is { RemoteUpdates: "https://updates.example/" }, "Old IP-based update server is upgraded");
         ServerSettings.Save(OnThisMachine);
+
+        // Saved while incoming access runs and another program holds port 45831: the error is shown and the toggle offers access again.
+        var taken = new TcpListener(IPAddress.Any, 45831);
+        taken.Start();
+        using var form = new MainForm();
+        var host = (Host)typeof(MainForm).GetField("host", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        var shown = new List<string>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+            {
+                shown.Add(dialog.Text);
+                if (Find(dialog, "Сохранить") is Button save) save.PerformClick(); else dialog.Close();
+            }
+        };
+        try
+        {
+            form.Show();
+            host.Start(IPAddress.Loopback, 0);
+            ((Button)Find(form, "Серверы и источники обновлений")!).PerformClick();
+            Check(shown.Contains("Запуск доступа") && !host.Running && Find(form, "Включить входящий доступ") is not null,
+                "A failed restart of incoming access must be shown, with access offered again");
+        }
+        finally { host.Stop(); taken.Stop(); }
     }
+
+    static Control? Find(Control root, string text) =>
+        root.Text == text ? root : root.Controls.Cast<Control>().Select(c => Find(c, text)).FirstOrDefault(c => c is not null);
 }

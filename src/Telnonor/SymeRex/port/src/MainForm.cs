@@ -217,7 +217,12 @@ internal sealed class MainForm : TrayForm
         serverButton.Click += async (_, _) =>
         {
             if (preview || !ServerSettings.ShowDialog(this)) return;
-            if (host.Running) { host.Stop(); host.Start(null, 45831); }
+            if (host.Running)
+            {
+                host.Stop();
+                try { host.Start(null, 45831); }
+                catch (Exception ex) { MessageBox.Show(this, ex.Message, "Запуск доступа"); SyncToggle(); }
+            }
             if (!BootAccess.Installed || !Elevation.IsAdministrator) return;
             configuring = true; Enabled = false;
             try { await Task.Run(() => BootAccess.Synchronize(settings, certificate)); }
