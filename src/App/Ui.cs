@@ -56,7 +56,7 @@ static class UiTheme
             BackColor = Ink,
             Padding = new Padding(24, 16, 24, 16)
         };
-        using var stream = typeof(UiTheme).Assembly.GetManifestResourceStream("SymeRex.Assets.PrivoTec-white.png")!;
+        var stream = typeof(UiTheme).Assembly.GetManifestResourceStream("SymeRex.Assets.PrivoTec-white.png")!;
         var logo = new PictureBox
         {
             Image = new Bitmap(stream),
@@ -64,7 +64,7 @@ static class UiTheme
             Width = 170,
             SizeMode = PictureBoxSizeMode.Zoom
         };
-        header.Disposed += (_, _) => logo.Image?.Dispose();
+        header.Disposed += (_, _) => { logo.Image?.Dispose(); stream.Dispose(); };
         header.Controls.Add(new Label
         {
             Text = caption,
