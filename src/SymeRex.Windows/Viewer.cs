@@ -343,6 +343,8 @@ internal sealed class Viewer : TrayForm
 				attempt.Cancel();
 				await inputTask;
 			}
+			// The screen loop also ends when the input channel fails: no success.
+			if (!stop.IsCancellationRequested) throw new IOException("Канал управления отключён.");
 		}
 		finally
 		{
