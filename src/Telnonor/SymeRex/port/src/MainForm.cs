@@ -79,8 +79,8 @@ internal sealed class MainForm : TrayForm
             {
                 // Два щелчка по одной кнопке: первый качает, второй подтверждает установку.
                 configuring = true;
-                await Updater.InstallDownloaded(downloadedUpdate, host.Running, updateLifetime.Token);
-                configuring = false;
+                try { await Updater.InstallDownloaded(downloadedUpdate, host.Running, updateLifetime.Token); }
+                finally { configuring = false; }
                 tray?.Exit();
                 return;
             }
@@ -103,7 +103,6 @@ internal sealed class MainForm : TrayForm
         }
         finally
         {
-            configuring = false;
             downloadingUpdate = false;
             if (!IsDisposed && !Disposing)
             {
