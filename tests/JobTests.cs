@@ -37,7 +37,7 @@ internal static class JobTests
         Throws<ArgumentException>(() => invite.Edit("Офис", "https://pc"), "Invalid address accepted");
     }
 
-    /// <summary>"Серверы и источники обновлений": saved values come back; invalid ones are refused.</summary>
+    /// <summary>"Серверы и источники обновлений": saved values come back; invalid ones are refused; a failed restart of incoming access is shown.</summary>
     internal static void ServerSettingsRules()
     {
         var options = new ServerOptions { RelayHost = "127.0.0.1", RelayPort = 45900, RelayEnabled = false, LocalUpdates = "/srv/updates", RemoteUpdates = "" };
