@@ -76,7 +76,7 @@ internal static class BootAccess
         var data = JsonSerializer.Deserialize<BootData>(Storage.Protect(File.ReadAllBytes(DataPath), false, machine: true))
             ?? throw new InvalidDataException("Настройки службы повреждены.");
         var certificate = X509CertificateLoader.LoadPkcs12(data.Certificate, null, X509KeyStorageFlags.MachineKeySet);
-        return new Host(certificate, () => data.Secret, _ => { }, ownsEngine: true) { RelayOptions = data.Servers };
+        return new Host(certificate, () => data.Secret, _ => { }, loginOnly: true) { RelayOptions = data.Servers };
     }
 
     /// <summary>--configure-boot enable|disable &lt;SID&gt;: в процессе с правами администратора.</summary>

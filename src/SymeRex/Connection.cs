@@ -11,7 +11,7 @@ sealed class Connection : IDisposable
     readonly IDisposable client;
     public SslStream Stream { get; }
     public bool ViaRelay { get; private init; }
-    Connection(IDisposable tcp, SslStream stream) { client = tcp; Stream = stream; }
+    Connection(IDisposable owner, SslStream stream) { client = owner; Stream = stream; }
 
     public static async Task<Connection> Open(
         Invite peer, string channel, string session, CancellationToken ct,

@@ -19,7 +19,7 @@ internal sealed class Host : IDisposable
     private readonly Func<string> secret;
     private readonly Action<string> status;
     // Агент экрана входа Windows: только вход, без файлов и буфера обмена.
-    private readonly bool ownsEngine;
+    private readonly bool loginOnly;
     private readonly InputController input = new();
     private readonly ConcurrentDictionary<IDisposable, bool> open = new();
     private readonly object gate = new();
@@ -33,9 +33,9 @@ internal sealed class Host : IDisposable
     internal int BoundPort { get; private set; }
     internal bool Running => listener is not null;
 
-    public Host(X509Certificate2 certificate, Func<string> secret, Action<string> status, bool ownsEngine)
+    public Host(X509Certificate2 certificate, Func<string> secret, Action<string> status, bool loginOnly)
     {
-        this.certificate = certificate; this.secret = secret; this.status = status; this.ownsEngine = ownsEngine;
+        this.certificate = certificate; this.secret = secret; this.status = status; this.loginOnly = loginOnly;
     }
 
     internal void Start(IPAddress? address, int port)
@@ -127,7 +127,7 @@ internal sealed class Host : IDisposable
                 await Wire.Send(ssl, new Reply("Сеанс завершён. Подключитесь заново."), handshake.Token);
                 return;
             }
-            if (ownsEngine && hello[1] != "input")
+            if (loginOnly && hello[1] != "input")
             {
                 await Wire.Send(ssl, new Reply("На экране входа Windows файлы и буфер обмена недоступны."), handshake.Token);
                 return;
@@ -168,7 +168,7 @@ internal sealed class Host : IDisposable
             AppLog.Write("host.session.accepted", "");
             status("Подключён удалённый специалист.");
             SessionAccepted?.Invoke();
-            await Wire.Send(ssl, new Hello(null!, Environment.MachineName, screens, Protocol.Version, id, ownsEngine,
+            await Wire.Send(ssl, new Hello(null!, Environment.MachineName, screens, Protocol.Version, id, loginOnly,
                 QualityControl: true, DesktopPause: true, FrameScaling: true, UnchangedFrames: true, DeltaFrames: true), ct);
             var reuse = new FrameReuse();
             var delta = new FrameDelta();

@@ -27,7 +27,7 @@ internal sealed class MainForm : TrayForm
     private readonly CancellationTokenSource updateLifetime = new CancellationTokenSource();
     private bool checkingUpdate;
     private bool downloadingUpdate;
-    private (string Url, ReleaseInfo Release)? availableUpdate;
+    private (string Source, ReleaseInfo Release)? availableUpdate;
     private string? downloadedUpdate;
 
     internal void RestoreFromLaunch()
@@ -92,7 +92,7 @@ internal sealed class MainForm : TrayForm
                 if (!IsDisposed && !Disposing && downloadingUpdate)
                     updateDownload.Text = $"Загрузка обновления · {bytes / 1048576.0:F1} МБ";
             });
-            downloadedUpdate = await Updater.DownloadAvailable(availableUpdate.Value.Url, cancel.Token, progress);
+            downloadedUpdate = await Updater.DownloadAvailable(availableUpdate.Value.Source, cancel.Token, progress);
             if (downloadedUpdate is null)
                 throw new IOException("Не удалось скачать обновление. Проверьте доступность источников и повторите попытку.");
         }
@@ -145,7 +145,7 @@ internal sealed class MainForm : TrayForm
         }
         host = new Host(
             certificate, () => settings.Secret, UpdateStatus,
-            ownsEngine: false);
+            loginOnly: false);
         if (!preview) host.SessionAccepted += ShowConnectionNotice;
         Text = "CyreRex · ООО «Пример»";
         Size = new Size(1100, 820);

@@ -69,7 +69,7 @@ static class RelayTests
                     src.Token,
                     null);
 
-                if (missing?.Item1 != options.RemoteUpdates)
+                if (missing?.Source != options.RemoteUpdates)
                     throw new Exception("Remote fallback failed");
 
                 string? file = await Updater.Stage(
@@ -143,7 +143,7 @@ static class RelayTests
             ? RandomNumberGenerator.GetBytes(512 * 1024)
             : new byte[] { 1, 2, 3, 4 };
 
-        var connectTimes = new List<long>();
+        var frameTimes = new List<long>();
 
         var inputTimes = new List<long>();
 
@@ -248,7 +248,7 @@ static class RelayTests
             if (!response.AsSpan().SequenceEqual(frame))
                 throw new Exception("Frame mismatch");
 
-            connectTimes.Add(requestTimer.ElapsedMilliseconds);
+            frameTimes.Add(requestTimer.ElapsedMilliseconds);
 
             requestTimer.Restart();
 
@@ -279,8 +279,8 @@ static class RelayTests
 
         lines.Add(
             $"PASS Synthetic frame {frame.Length} bytes: " +
-            $"mean {connectTimes.Average():F0} ms; input mean " +
-            $"{inputTimes.Average():F0} ms; samples {connectTimes.Count}");
+            $"mean {frameTimes.Average():F0} ms; input mean " +
+            $"{inputTimes.Average():F0} ms; samples {frameTimes.Count}");
 
         if (!hello.UnchangedFrames)
             throw new Exception("Missing unchanged-frame capability");

@@ -413,7 +413,7 @@ static class Updater
     public static int Apply(string[] args)
     {
         string? path = null;
-        string? previous = null;
+        string? replacement = null;
         string? backup = null;
         var replaced = false;
         var targetStarted = false;
@@ -452,10 +452,10 @@ static class Updater
                     if (!parent.WaitForExit(15_000))
                         throw new IOException("Предыдущая версия ещё работает.");
                 }
-            previous = path + ".update-" + Guid.NewGuid().ToString("N");
+            replacement = path + ".update-" + Guid.NewGuid().ToString("N");
             backup = path + ".previous";
-            File.Copy(source, previous, overwrite: false);
-            File.Replace(previous, path, backup, true);
+            File.Copy(source, replacement, overwrite: false);
+            File.Replace(replacement, path, backup, true);
             replaced = true;
             StartTarget(path, args.Contains("--autostart"),
                 args.Contains("--verify-install"),
@@ -484,8 +484,8 @@ static class Updater
         }
         finally
         {
-            if (previous is not null)
-                try { File.Delete(previous); } catch (IOException) { }
+            if (replacement is not null)
+                try { File.Delete(replacement); } catch (IOException) { }
         }
     }
 

@@ -466,7 +466,7 @@ internal sealed class Viewer : TrayForm
 				}
 				using var commandTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
 				commandTimeout.CancelAfter(TimeSpan.FromSeconds(8));
-				var clicks = batch.Count(event_ => event_.Kind is "button" or "resetMouse");
+				var clicks = batch.Count(ev => ev.Kind is "button" or "resetMouse");
 				if (clicks > 0) AppLog.Write("mouse.send", $"transitions={clicks}");
 				var sentAt = Environment.TickCount64;
 				await Wire.Send(stream, new Request(Volatile.Read(ref displayedMonitor), batch, PictureQuality.Medium, false), commandTimeout.Token);
