@@ -87,7 +87,7 @@ internal static class Desktop
             jpeg.SetLength(0);
             jpeg.Position = 0;
             (scaled ?? raw).Save(jpeg, JpegEncoder, encoderParams);
-            if (jpeg.Length <= 16 * 1024 * 1024) return jpeg.ToArray();
+            if (jpeg.Length <= Wire.MaxFrameBytes) return jpeg.ToArray();
             if (currentQuality == 25) throw new IOException("Кадр слишком большой. Выберите один монитор или снизьте качество.");
         }
     }

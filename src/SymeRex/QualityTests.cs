@@ -23,7 +23,7 @@ internal static class QualityTests
                 if (QualityPreference.Read(file) != quality) throw new Exception("Saved quality round trip");
                 using var stream = new MemoryStream(Desktop.Encode(bitmap, 0, quality));
                 using var image = Image.FromStream(stream);
-                if (image.Width != expected[(int)quality] || stream.Length > 16 * 1024 * 1024)
+                if (image.Width != expected[(int)quality] || stream.Length > Wire.MaxFrameBytes)
                     throw new Exception("Quality frame dimensions");
                 if (JsonSerializer.Deserialize<Request>(JsonSerializer.Serialize(new Request(0, [], quality, false)))!.Quality
                     != quality) throw new Exception("Quality protocol round trip");

@@ -242,7 +242,7 @@ static class RelayTests
 
             var response = await Wire.Read(
                 screen.Stream,
-                16 * 1024 * 1024,
+                Wire.MaxFrameBytes,
                 src.Token);
 
             if (!response.AsSpan().SequenceEqual(frame))
@@ -301,7 +301,7 @@ static class RelayTests
 
         var firstFrame = await Wire.Read(
             screen.Stream,
-            16 * 1024 * 1024,
+            Wire.MaxFrameBytes,
             src.Token);
 
         if (!firstFrame.AsSpan().SequenceEqual(frame))
@@ -315,7 +315,7 @@ static class RelayTests
 
         var repeated = await Wire.Read(
             screen.Stream,
-            16 * 1024 * 1024,
+            Wire.MaxFrameBytes,
             src.Token);
 
         if (!FrameReuse.IsUnchanged(repeated))
@@ -332,7 +332,7 @@ static class RelayTests
 
         var changed = await Wire.Read(
             screen.Stream,
-            16 * 1024 * 1024,
+            Wire.MaxFrameBytes,
             src.Token);
 
         if (!changed.AsSpan().SequenceEqual(frame))

@@ -187,7 +187,7 @@ sealed class UiRegression : TrayForm
                     if (beat % 8 == 0)
                     {
                         await Wire.Send(screen.Stream, new Request(-1, []), ct.Token);
-                        await Wire.Read(screen.Stream, 16 * 1024 * 1024, ct.Token);
+                        await Wire.Read(screen.Stream, Wire.MaxFrameBytes, ct.Token);
                     }
                     await Task.Delay(500, ct.Token);
                 }
@@ -252,7 +252,7 @@ sealed class UiRegression : TrayForm
             }
             finally { button.Click -= clickHandler; }
             await Wire.Send(screen.Stream, new Request(-1, []), ct.Token);
-            if ((await Wire.Read(screen.Stream, 16 * 1024 * 1024, ct.Token)).Length == 0)
+            if ((await Wire.Read(screen.Stream, Wire.MaxFrameBytes, ct.Token)).Length == 0)
                 throw new IOException("Пустой кадр.");
             lines.Add("PASS keyboard, mouse click and screen with host " + (phase == 1 ? "hidden in tray" : phase == 2 ? "restored from tray" : "normal"));
         }
@@ -324,7 +324,7 @@ sealed class UiRegression : TrayForm
             }
             finally { box.KeyInput -= handler; }
             await Wire.Send(screen.Stream, new Request(-1, []), ct.Token);
-            await Wire.Read(screen.Stream, 16 * 1024 * 1024, ct.Token);
+            await Wire.Read(screen.Stream, Wire.MaxFrameBytes, ct.Token);
             lines.Add($"PASS remote minimize click on document, then mouse and keyboard in underlying window #{++phase}");
         }
         Result = 0;

@@ -377,7 +377,7 @@ internal sealed class Viewer : TrayForm
 				frameTimeout.CancelAfter(TimeSpan.FromSeconds(15));
 				try
 				{
-					await Wire.Send(ssl, request, frameTimeout.Token); var bytes = await Wire.Read(ssl, 16 * 1024 * 1024, frameTimeout.Token);
+					await Wire.Send(ssl, request, frameTimeout.Token); var bytes = await Wire.Read(ssl, Wire.MaxFrameBytes, frameTimeout.Token);
 					long headerAt = Environment.TickCount64;
 					if (unchangedFrames && FrameReuse.IsUnchanged(bytes))
 					{
