@@ -1,12 +1,9 @@
-using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
-
 namespace SymeRex;
 internal sealed class ConnectionNotice : Form
 {
     internal const int LifetimeMilliseconds = 10_000;
     internal const string MessageText = "К вашему компьютеру подключился специалист технической поддержки.\n\nНа время проведения работ просим воздержаться от использования клавиатуры и мыши.";
-    private readonly System.Windows.Forms.Timer timer = new() { Interval = LifetimeMilliseconds };
+    private readonly Timer timer = new() { Interval = LifetimeMilliseconds };
     protected override bool ShowWithoutActivation => true;
     protected override CreateParams CreateParams { get { var p = base.CreateParams; p.ExStyle |= 0x0800_0000 | 0x80; return p; } }
     public ConnectionNotice()

@@ -1,20 +1,6 @@
-using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Text.Json;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Text.Json.Serialization;
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Collections.Concurrent;
 using System.Drawing;
-using System.Text.RegularExpressions;
 
 namespace SymeRex;
 

@@ -133,7 +133,7 @@ internal sealed class MainForm : TrayForm
         {
             // Отдельный профиль: синтетика не перезаписывает настройки.
             using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=Preview", key, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+            var request = new CertificateRequest("CN=Preview", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
             settings.Peers.Add(new Invite("AI Server", "192.168.3.207", 45831, "demo1", ""));
             settings.Peers.Add(new Invite("Домашний компьютер", "100.64.0.2", 45831, "demo2", ""));
@@ -200,7 +200,7 @@ internal sealed class MainForm : TrayForm
             if (MessageBox.Show(this, "Отключить текущую сессию и отозвать все коды доступа к этому ПК?", "Отзыв доступа", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
             if (!await DisableBoot()) return;
             host.Stop();
-            settings.Secret = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+            settings.Secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             Storage.Save(settings);
             SyncToggle();
         };
@@ -212,7 +212,7 @@ internal sealed class MainForm : TrayForm
         AddSetting(preferences, bootAccess, "Служба для экрана ввода PIN", 104);
         AddSetting(preferences, autoUpdate, "Локальная папка → сервер", 160);
         AddSetting(preferences, logging, "Файл log.txt рядом с приложением", 216);
-        var serverButton = new System.Windows.Forms.Button { Text = "Серверы и источники обновлений", Location = new Point(18, 278), Size = new Size(280, 42) };
+        var serverButton = new Button { Text = "Серверы и источники обновлений", Location = new Point(18, 278), Size = new Size(280, 42) };
         serverButton.Click += async (_, _) =>
         {
             if (preview || !ServerSettings.ShowDialog(this)) return;

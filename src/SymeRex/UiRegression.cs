@@ -30,9 +30,6 @@ sealed class UiRegression : TrayForm
     [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)]
     private static extern IntPtr GetTitleInfo(IntPtr window, int message, IntPtr wParam, ref TitleInfo info);
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
-
     [DllImport("user32.dll")]
     private static extern IntPtr WindowFromPoint(Point point);
 

@@ -3,10 +3,8 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Reflection;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Windows.Forms;
 
@@ -41,12 +39,11 @@ static class Updater
                 AllowAutoRedirect = false,
                 ConnectTimeout = TimeSpan.FromSeconds(5)
             };
-            var generic = new HttpClient(publicHandler)
+            return new HttpClient(publicHandler)
             {
                 // Each call supplies its own cancellation ceiling.
                 Timeout = Timeout.InfiniteTimeSpan
             };
-            return generic;
         }
         var trusted = pin ?? ServerSettings.Load().CertificatePin;
         var handler = new SocketsHttpHandler
@@ -60,13 +57,12 @@ static class Updater
                     (_, cert, _, _) => Relay.Matches(cert, trusted)
             }
         };
-        var client = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             // See the public-HTTPS branch: keep the caller-owned tokens as the
             // only elapsed-time ceilings.
             Timeout = Timeout.InfiniteTimeSpan
         };
-        return client;
     }
 
     // Reads a manifest, rejecting an obviously oversized response first.

@@ -325,7 +325,7 @@ internal sealed class Viewer : TrayForm
 			var hello = await Wire.Receive<Hello>(ssl, 16 * 1024, helloTimeout.Token);
 			if (hello.Error is not null) throw new IOException(hello.Error);
 			if (hello.Version < 4 || hello.Session.Length != 64) throw new InvalidDataException("Обновите ArtDesc на удалённом ПК.");
-			picture.ClipboardShortcut = hello.LoginOnly ? null : (Action<bool>)(paste => AutoClipboard(paste));
+			picture.ClipboardShortcut = hello.LoginOnly ? null : paste => AutoClipboard(paste);
 			if (hello.LoginOnly) transferState.Text = "Экран входа Windows";
 			quality.Enabled = hello.QualityControl;
 			session = hello.Session;
@@ -364,8 +364,7 @@ internal sealed class Viewer : TrayForm
 	{
 		while (!ct.IsCancellationRequested)
 		{
-			Request request;
-			request = adaptiveFrames.BuildRequest(selectedMonitor, selectedQuality, viaRelay, frameScaling, unchangedFrames) with
+			var request = adaptiveFrames.BuildRequest(selectedMonitor, selectedQuality, viaRelay, frameScaling, unchangedFrames) with
 			{
 				SupportsDeltaFrames = deltaFrames
 			};
@@ -482,8 +481,7 @@ internal sealed class Viewer : TrayForm
 		{
 			if (!ct.IsCancellationRequested)
 			{
-				var message = "Канал управления отключён: " + error.Message;
-				ReportInputError(message);
+				ReportInputError("Канал управления отключён: " + error.Message);
 			}
 			attempt.Cancel();
 		}
@@ -492,7 +490,7 @@ internal sealed class Viewer : TrayForm
 	private void ReportInputError(string error)
 	{
 		AppLog.Write("input.error", error);
-		try { BeginInvoke((Action)(() => { if (!IsDisposed) transferState.Text = error; })); } catch (InvalidOperationException) { }
+		try { BeginInvoke(() => { if (!IsDisposed) transferState.Text = error; }); } catch (InvalidOperationException) { }
 	}
 
 	private async Task AutoClipboard(bool paste)
